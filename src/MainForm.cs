@@ -1,0 +1,72 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace COM2IKKM
+{
+    /// <summary>
+    /// Главное окно: загружает настройки и состояние, запускает слушатель POS и показывает сообщения iKKM
+    /// </summary>
+    public partial class MainForm : Form
+    {
+        private A3_ShtrihMTCPListener TCPListener = null;
+        private A3_ShtrihMSerialListener SerialListener = null;
+
+        public MainForm()
+        {
+            InitializeComponent();
+        }
+
+        private void MainForm_Load(object sender, EventArgs e)
+        {
+            string Path = Application.StartupPath;
+            GB.uiContext = SynchronizationContext.Current;
+            GB.CallbackUpdateViewIKKM = AddIKKMMessage;
+            GB.Settings = GB.Settings.LoadIniFile();
+            GB.SerialCommandLogger = new A3_Logger(Path + @"\ShtrihM.log");
+            GB.SerialCommandLogger.Start();
+            GB.CommonLogger = new A3_Logger(Path + @"\IKKM.log");
+            GB.CommonLogger.Start();
+            GB.ECRStatus = GB.ECRStatus.LoadFromFile();
+            GB.KKMTables = GB.KKMTables.LoadIniFile();
+            AdaptationRegistry.CheckAutoStart();
+        }
+
+        // Обращения к iKKM прокачивают сообщения (DoEvents), поэтому выполняются после показа окна
+        private void MainForm_Shown(object sender, EventArgs e)
+        {
+            IKKM ikkm = new IKKM();
+            ikkm.LoadStartData();
+            ikkm.TryGetCurrentShiftInfo();
+
+            if (GB.Settings.SerialPort == "ИСПОЛЬЗОВАТЬ_TCP")
+            {
+                TCPListener = new A3_ShtrihMTCPListener();
+                TCPListener.Init();
+            }
+            else
+            {
+                SerialListener = new A3_ShtrihMSerialListener();
+                SerialListener.Init();
+            }
+        }
+
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            GB.IsRun = false;
+            if (TCPListener != null)
+                TCPListener.Stop();
+            if (SerialListener != null)
+                SerialListener.Stop();
+            GB.ECRStatus.Save2File();
+            GB.Settings.SaveIniFile();
+            GB.SerialCommandLogger.Stop();
+            GB.CommonLogger.Stop();
+        }
+
+        private void AddIKKMMessage(object aMessage)
+        {
+            listBoxIKKM.Items.Add(aMessage);
+        }
+    }
+}

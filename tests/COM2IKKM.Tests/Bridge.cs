@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace COM2IKKM.Tests
+{
+    /// <summary>
+    /// The program started from its own start (Program.Main → MainForm) on a thread of its own, with
+    /// IKKMBridge.json made from stubs/IKKMBridge.json and the test's settings.
+    /// </summary>
+    public sealed class Bridge : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public static readonly string Dir = Application.StartupPath;
+        private static int NextPort = 9100;
+
+        public MainForm Form;
+        public PosLink Pos;
+        private readonly Thread UIThread;
+
+        public Bridge(object aSettings = null, bool aFresh = true)
+        {
+            if (aFresh)
+                foreach (string Name in new[] { "IKKMBridge.json", "ShtrihState.json", "ShtrihTables.json" })
+                    File.Delete(FilePath(Name));
+            JObject Settings = JObject.Parse(File.ReadAllText(Path.Combine(Root, "stubs", "IKKMBridge.json")));
+            Settings["ListenerPort"] = ++NextPort;
+            if (aSettings != null)
+                Settings.Merge(JObject.FromObject(aSettings));
+            File.WriteAllText(FilePath("IKKMBridge.json"), Settings.ToString());
+
+            GB.IsRun = true;
+            UIThread = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, null));
+            UIThread.SetApartmentState(ApartmentState.STA);
+            UIThread.Start();
+            Form = Until(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(), "the main window");
+            if (Settings["SerialPort"] == null)
+                Pos = new TcpPos(Until(() => Connect((int)Settings["ListenerPort"]), "the TCP listener"));
+        }
+
+        public static string FilePath(string aName)
+        {
+            return Path.Combine(Dir, aName);
+        }
+
+        public static JObject ReadJson(string aName)
+        {
+            return JObject.Parse(File.ReadAllText(FilePath(aName)));
+        }
+
+        public T Control<T>(string aName) where T : Control
+        {
+            return (T)Form.Controls.Find(aName, true).Single();
+        }
+
+        /// <summary>Runs on the window's thread, as the user's input would.</summary>
+        public void Ui(Action aAction)
+        {
+            Form.Invoke(aAction);
+        }
+
+        public void Close()
+        {
+            if (Form == null)
+                return;
+            Ui(() => Form.Close());
+            Assert.True(UIThread.Join(60000), "the program did not stop");
+            Form = null;
+        }
+
+        public void Dispose()
+        {
+            if (Pos != null)
+                Pos.Dispose();
+            Close();
+        }
+
+        public static T Until<T>(Func<T> aProbe, string aWhat, int aSeconds = 60) where T : class
+        {
+            Stopwatch Watch = Stopwatch.StartNew();
+            while (Watch.Elapsed.TotalSeconds < aSeconds)
+            {
+                T Result = aProbe();
+                if (Result != null)
+                    return Result;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("no " + aWhat + " after " + aSeconds + " s");
+        }
+
+        private static TcpClient Connect(int aPort)
+        {
+            try { return new TcpClient("127.0.0.1", aPort); }
+            catch (SocketException) { return null; }
+        }
+
+        private static string FindRoot()
+        {
+            string Dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(Dir, "stubs")))
+                Dir = Path.GetDirectoryName(Dir.TrimEnd('/'));
+            return Dir;
+        }
+    }
+
+    /// <summary>The iKKM stand-in (stubs/ikkm_stub.py) with what it printed.</summary>
+    public sealed class IKKMStandIn : IDisposable
+    {
+        private readonly Process Server;
+        private readonly List<string> Lines = new List<string>();
+
+        public IKKMStandIn()
+        {
+            Server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Bridge.Root, "stubs", "ikkm_stub.py") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            Server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Lines) Lines.Add(e.Data); };
+            Server.BeginOutputReadLine();
+            Bridge.Until(() => Output("iKKM stand-in").FirstOrDefault(), "iKKM stand-in", 10);
+        }
+
+        public List<string> Output(string aPrefix)
+        {
+            lock (Lines)
+                return Lines.Where(l => l.StartsWith(aPrefix)).Select(l => l.Substring(aPrefix.Length).Trim()).ToList();
+        }
+
+        /// <summary>The texts the register printed.</summary>
+        public List<string> Printed
+        {
+            get { return Output("PRINT").Select(t => (string)JToken.Parse(t)).ToList(); }
+        }
+
+        /// <summary>The fields of each request sent to a command.</summary>
+        public List<JObject> Requests(string aCommand)
+        {
+            return Output("REQUEST " + aCommand + " {").Select(t => JObject.Parse("{" + t)).ToList();
+        }
+
+        public void Dispose()
+        {
+            Server.Kill();
+            Server.WaitForExit();
+        }
+    }
+
+    /// <summary>A POS on the Shtrih-M link: ENQ, ACK and NAK bytes and STX frames with their LRC.</summary>
+    public abstract class PosLink : IDisposable
+    {
+        public const byte STX = 0x02, ENQ = 0x05, ACK = 0x06, NAK = 0x15;
+        public static readonly Encoding Cp1251 = Encoding.GetEncoding(1251);
+
+        public abstract void Write(params byte[] aBytes);
+        /// <summary>The next byte, or -1 after the timeout.</summary>
+        public abstract int Read(int aTimeout);
+        public abstract void Dispose();
+
+        public int ReadByte(int aTimeout = 60000)
+        {
+            int Byte = Read(aTimeout);
+            Assert.True(Byte >= 0, "no answer from the bridge");
+            return Byte;
+        }
+
+        public static byte[] Frame(byte aCommand, params byte[] aParams)
+        {
+            byte[] Data = new byte[] { aCommand, 30, 0, 0, 0 }.Concat(aParams).ToArray();
+            byte Lrc = (byte)Data.Length;
+            foreach (byte b in Data)
+                Lrc ^= b;
+            return new byte[] { STX, (byte)Data.Length }.Concat(Data).Concat(new[] { Lrc }).ToArray();
+        }
+
+        /// <summary>Reads ACK and an answer frame; returns its data (command, error code, ...).</summary>
+        public byte[] ReadAnswer()
+        {
+            Assert.Equal(ACK, ReadByte());
+            Assert.Equal(STX, ReadByte());
+            byte[] Data = new byte[ReadByte()];
+            byte Lrc = (byte)Data.Length;
+            for (int i = 0; i < Data.Length; i++)
+                Lrc ^= Data[i] = (byte)ReadByte();
+            Assert.Equal(Lrc, ReadByte());
+            return Data;
+        }
+
+        /// <summary>Sends a command, takes the answer and acknowledges it.</summary>
+        public byte[] Command(byte aCommand, params byte[] aParams)
+        {
+            Write(Frame(aCommand, aParams));
+            byte[] Answer = ReadAnswer();
+            Write(ACK);
+            Assert.Equal(aCommand, Answer[0]);
+            return Answer;
+        }
+
+        public static byte[] Number(long aValue, int aSize)
+        {
+            return BitConverter.GetBytes(aValue).Take(aSize).ToArray();
+        }
+
+        public static byte[] Text(string aText, int aSize = 40)
+        {
+            byte[] Bytes = new byte[aSize];
+            Cp1251.GetBytes(aText).CopyTo(Bytes, 0);
+            return Bytes;
+        }
+
+        // The commands of a receipt: 8DH open, 80H-83H a line, 85H close with the four tenders
+        public byte[] OpenCheck(byte aType)
+        {
+            return Command(0x8D, aType);
+        }
+
+        public byte[] Line(byte aCommand, long aQuantity, long aPrice, string aName)
+        {
+            return Command(aCommand, Number(aQuantity, 5).Concat(Number(aPrice, 5)).Concat(new byte[5]).Concat(Text(aName)).ToArray());
+        }
+
+        public byte[] CloseCheck(long aCash, long aBank = 0, long aTara = 0, long aCredit = 0)
+        {
+            return Command(0x85, Number(aCash, 5).Concat(Number(aBank, 5)).Concat(Number(aTara, 5)).Concat(Number(aCredit, 5))
+                .Concat(new byte[6]).Concat(Text("")).ToArray());
+        }
+
+        public byte[] PrintString(string aText)
+        {
+            return Command(0x17, new byte[] { 2 }.Concat(Text(aText)).ToArray());
+        }
+
+        /// <summary>A cash register (1AH), as the bridge answers it.</summary>
+        public long CashRegister(byte aRegister)
+        {
+            byte[] Answer = Command(0x1A, aRegister);
+            return BitConverter.ToInt32(Answer, 3);
+        }
+    }
+
+    public sealed class TcpPos : PosLink
+    {
+        private readonly TcpClient Client;
+        private readonly NetworkStream Stream;
+
+        public TcpPos(TcpClient aClient)
+        {
+            Client = aClient;
+            Stream = aClient.GetStream();
+        }
+
+        public override void Write(params byte[] aBytes)
+        {
+            Stream.Write(aBytes, 0, aBytes.Length);
+        }
+
+        public override int Read(int aTimeout)
+        {
+            Stream.ReadTimeout = aTimeout;
+            try { return Stream.ReadByte(); }
+            catch (IOException) { return -1; }
+        }
+
+        public override void Dispose()
+        {
+            Client.Close();
+        }
+    }
+}
