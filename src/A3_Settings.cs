@@ -92,6 +92,12 @@ namespace COM2IKKM
             // Fields absent from the JSON keep their initializer values, because Json.NET runs the
             // constructor first.
             A3_Settings LoadedSetting = JsonConvert.DeserializeObject<A3_Settings>(Data);
+            // Списки слов для печати: по одному слову в строке
+            string[] Lines = { "\r\n", "\r", "\n" };
+            LoadedSetting.LST_ExceptionWord = LoadedSetting.ExceptionWord.Split(Lines, StringSplitOptions.None);
+            LoadedSetting.LST_FiscalDocHeader = LoadedSetting.PRN_FiscalDocHeader.Split(Lines, StringSplitOptions.None);
+            LoadedSetting.LST_NonFiscalDocHeader = LoadedSetting.PRN_NonFiscalDocHeader.Split(Lines, StringSplitOptions.None);
+            LoadedSetting.LST_NonFiscalDocTail = LoadedSetting.PRN_NonFiscalDocTail.Split(Lines, StringSplitOptions.None);
             return LoadedSetting;
             
         }
