@@ -73,6 +73,8 @@ namespace COM2IKKM.Tests
         {
             if (Form == null)
                 return;
+            if (Pos != null)
+                Pos.Ready();
             Ui(() => Form.Close());
             Assert.True(UIThread.Join(60000), "the program did not stop");
             Form = null;
@@ -80,9 +82,9 @@ namespace COM2IKKM.Tests
 
         public void Dispose()
         {
+            Close();
             if (Pos != null)
                 Pos.Dispose();
-            Close();
         }
 
         public static T Until<T>(Func<T> aProbe, string aWhat, int aSeconds = 60) where T : class
@@ -187,6 +189,11 @@ namespace COM2IKKM.Tests
         public byte[] ReadAnswer()
         {
             Assert.Equal(ACK, ReadByte());
+            return ReadFrame();
+        }
+
+        private byte[] ReadFrame()
+        {
             Assert.Equal(STX, ReadByte());
             byte[] Data = new byte[ReadByte()];
             byte Lrc = (byte)Data.Length;
@@ -196,9 +203,25 @@ namespace COM2IKKM.Tests
             return Data;
         }
 
-        /// <summary>Sends a command, takes the answer and acknowledges it.</summary>
+        /// <summary>ENQ until the register answers NAK (ready); an answer not yet acknowledged is taken first.</summary>
+        public void Ready()
+        {
+            Write(ENQ);
+            int Byte = ReadByte();
+            if (Byte == ACK)
+            {
+                ReadFrame();
+                Write(ACK);
+                Ready();
+            }
+            else
+                Assert.Equal(NAK, Byte);
+        }
+
+        /// <summary>Sends a command when the register is ready, takes the answer and acknowledges it.</summary>
         public byte[] Command(byte aCommand, params byte[] aParams)
         {
+            Ready();
             Write(Frame(aCommand, aParams));
             byte[] Answer = ReadAnswer();
             Write(ACK);
