@@ -73,7 +73,6 @@ namespace COM2IKKM
         public static decimal GetCurrentShiftValue(string aJSONToken)
         {
             decimal result = 0;
-            string strQ = "";
             JToken j3 = null;
             try
             {
@@ -82,10 +81,8 @@ namespace COM2IKKM
                     j3 = IKKMCurrentShiftInfo.SelectToken(aJSONToken);
                     if (j3 != null)
                     {
-                        strQ = j3.ToString();
-                        // decimal.Parse uses the current culture, so "12.50" only parses where "."
-                        // is the decimal separator; otherwise the result is 0.
-                        result = decimal.Parse(strQ);
+                        // A JSON number or a string with a dot, read in any culture.
+                        result = (decimal)j3;
                     }
                     else result = 0;
                 }
@@ -160,16 +157,12 @@ namespace COM2IKKM
         public static double GetInfoValueDouble(string aJSONToken)
         {
             double result = 0;
-            string strQ = "";
             try
             {
                 if (IKKMInfo != null)
                 {
-                    strQ = IKKMInfo.SelectToken(aJSONToken).ToString();
-                    // Rewrites "." to "," before parsing, so this only gives non-zero results
-                    // under a culture that uses a comma as the decimal separator.
-                    strQ=strQ.Replace(".", ",");
-                    result = double.Parse(strQ);
+                    // A JSON number or a string with a dot, read in any culture.
+                    result = (double)IKKMInfo.SelectToken(aJSONToken);
                 }
             }
             catch (Exception Ex)

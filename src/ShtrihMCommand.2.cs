@@ -1991,7 +1991,7 @@ namespace COM2IKKM
             byte[] Header = { STX, 0x00 };          // STX, DataLength
             byte[] Data = new byte[5];              // Cmd, StatusCode, CommandPassword, DocNumber(2)
             byte StatusCode = 0x00;
-            int Sum = 0;
+            double Sum = 0;
             ushort DocNumber = 0;
             byte CommandPassword = 0x01;
             int RetVal = 0;
@@ -1999,7 +1999,7 @@ namespace COM2IKKM
             Sum = BitConverter.ToInt32(aCommandIN, 5);
             if (GB.Settings.DividePriceOn100)
             {
-                Sum = Sum / 100;
+                Sum = Sum / 100d;
             }
             DocNumber = 7;
             GB.IKKMLogger("CMD=CashIncome_50H SUM=" + Sum.ToString());
@@ -2036,7 +2036,7 @@ namespace COM2IKKM
             byte[] Header = { STX, 0x00 };          // STX, DataLength
             byte[] Data = new byte[5];              // Cmd, StatusCode, CommandPassword, DocNumber(2)
             byte StatusCode = 0x00;
-            int Sum = 0;
+            double Sum = 0;
             ushort DocNumber = 0;
             int RetVal = 0;
             byte CommandPassword = 0x01;
@@ -2044,7 +2044,7 @@ namespace COM2IKKM
             Sum = BitConverter.ToInt32(aCommandIN, 5);
             if (GB.Settings.DividePriceOn100)
             {
-                Sum = Sum / 100;
+                Sum = Sum / 100d;
             }
             GB.IKKMLogger("CMD=CashOutcome_51H SUM=" + Sum.ToString());
             DocNumber = 8;

@@ -151,6 +151,16 @@ namespace COM2IKKM.Tests
             return Output("REQUEST " + aCommand + " {").Select(t => JObject.Parse("{" + t)).ToList();
         }
 
+        /// <summary>A call of the iKKM's web API, as another of its clients would make it.</summary>
+        public string Post(string aCommand, object aFields)
+        {
+            var Values = new System.Collections.Specialized.NameValueCollection();
+            foreach (var Field in JObject.FromObject(aFields).Properties())
+                Values[Field.Name] = (string)Field.Value;
+            using (var Client = new System.Net.WebClient())
+                return Encoding.UTF8.GetString(Client.UploadValues("http://127.0.0.1:8080/" + aCommand, Values));
+        }
+
         public void Dispose()
         {
             Server.Kill();
