@@ -18,6 +18,10 @@ namespace COM2IKKM
         private void InitializeComponent()
         {
             this.listBoxIKKM = new System.Windows.Forms.ListBox();
+            this.checkBoxAutoStart = new System.Windows.Forms.CheckBox();
+            this.buttonReboot = new System.Windows.Forms.Button();
+            this.buttonUpdate = new System.Windows.Forms.Button();
+            this.propertyGridState = new System.Windows.Forms.PropertyGrid();
             this.SuspendLayout();
             // 
             // listBoxIKKM
@@ -27,10 +31,47 @@ namespace COM2IKKM
             this.listBoxIKKM.Size = new System.Drawing.Size(760, 160);
             this.listBoxIKKM.TabIndex = 0;
             // 
+            // checkBoxAutoStart
+            // 
+            this.checkBoxAutoStart.Location = new System.Drawing.Point(12, 182);
+            this.checkBoxAutoStart.Name = "checkBoxAutoStart";
+            this.checkBoxAutoStart.Size = new System.Drawing.Size(110, 24);
+            this.checkBoxAutoStart.TabIndex = 1;
+            this.checkBoxAutoStart.Text = "Автозапуск";
+            // 
+            // buttonReboot
+            // 
+            this.buttonReboot.Location = new System.Drawing.Point(130, 180);
+            this.buttonReboot.Name = "buttonReboot";
+            this.buttonReboot.Size = new System.Drawing.Size(150, 28);
+            this.buttonReboot.TabIndex = 2;
+            this.buttonReboot.Text = "Перезагрузить iKKM";
+            this.buttonReboot.Click += new System.EventHandler(this.buttonReboot_Click);
+            // 
+            // buttonUpdate
+            // 
+            this.buttonUpdate.Location = new System.Drawing.Point(290, 180);
+            this.buttonUpdate.Name = "buttonUpdate";
+            this.buttonUpdate.Size = new System.Drawing.Size(150, 28);
+            this.buttonUpdate.TabIndex = 3;
+            this.buttonUpdate.Text = "Обновить iKKM";
+            this.buttonUpdate.Click += new System.EventHandler(this.buttonUpdate_Click);
+            // 
+            // propertyGridState
+            // 
+            this.propertyGridState.Location = new System.Drawing.Point(12, 216);
+            this.propertyGridState.Name = "propertyGridState";
+            this.propertyGridState.Size = new System.Drawing.Size(370, 330);
+            this.propertyGridState.TabIndex = 4;
+            // 
             // MainForm
             // 
-            this.ClientSize = new System.Drawing.Size(784, 184);
+            this.ClientSize = new System.Drawing.Size(784, 558);
             this.Controls.Add(this.listBoxIKKM);
+            this.Controls.Add(this.checkBoxAutoStart);
+            this.Controls.Add(this.buttonReboot);
+            this.Controls.Add(this.buttonUpdate);
+            this.Controls.Add(this.propertyGridState);
             this.Name = "MainForm";
             this.Text = "COM2IKKM";
             this.Load += new System.EventHandler(this.MainForm_Load);
@@ -42,5 +83,9 @@ namespace COM2IKKM
         #endregion
 
         private System.Windows.Forms.ListBox listBoxIKKM;
+        private System.Windows.Forms.CheckBox checkBoxAutoStart;
+        private System.Windows.Forms.Button buttonReboot;
+        private System.Windows.Forms.Button buttonUpdate;
+        private System.Windows.Forms.PropertyGrid propertyGridState;
     }
 }

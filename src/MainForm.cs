@@ -30,6 +30,10 @@ namespace COM2IKKM
             GB.ECRStatus = GB.ECRStatus.LoadFromFile();
             GB.KKMTables = GB.KKMTables.LoadIniFile();
             AdaptationRegistry.CheckAutoStart();
+
+            checkBoxAutoStart.Checked = GB.Settings.AutoStart;
+            checkBoxAutoStart.CheckedChanged += checkBoxAutoStart_CheckedChanged;
+            propertyGridState.SelectedObject = GB.ECRStatus;
         }
 
         // Обращения к iKKM прокачивают сообщения (DoEvents), поэтому выполняются после показа окна
@@ -67,6 +71,26 @@ namespace COM2IKKM
         private void AddIKKMMessage(object aMessage)
         {
             listBoxIKKM.Items.Add(aMessage);
+        }
+
+        private void checkBoxAutoStart_CheckedChanged(object sender, EventArgs e)
+        {
+            GB.Settings.AutoStart = checkBoxAutoStart.Checked;
+            if (GB.Settings.AutoStart)
+                AdaptationRegistry.SetMyProcess();
+            else
+                AdaptationRegistry.RemoveMyProcess();
+            GB.Settings.SaveIniFile();
+        }
+
+        private void buttonReboot_Click(object sender, EventArgs e)
+        {
+            new IKKM().Reboot();
+        }
+
+        private void buttonUpdate_Click(object sender, EventArgs e)
+        {
+            new IKKM().Update();
         }
     }
 }

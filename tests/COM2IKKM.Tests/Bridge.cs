@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -24,9 +25,13 @@ namespace COM2IKKM.Tests
         public static readonly string Dir = Application.StartupPath;
         private static int NextPort = 9100;
 
+        // One window thread for all runs: Mono's WinForms keeps its synchronization context on the first one
+        private static readonly BlockingCollection<Action> UIWork = StartUIThread();
+
         public MainForm Form;
         public PosLink Pos;
-        private readonly Thread UIThread;
+        private readonly ManualResetEventSlim Stopped = new ManualResetEventSlim();
+        private Exception Failure;
 
         public Bridge(object aSettings = null, bool aFresh = true)
         {
@@ -40,9 +45,12 @@ namespace COM2IKKM.Tests
             File.WriteAllText(FilePath("IKKMBridge.json"), Settings.ToString());
 
             GB.IsRun = true;
-            UIThread = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, null));
-            UIThread.SetApartmentState(ApartmentState.STA);
-            UIThread.Start();
+            UIWork.Add(() =>
+            {
+                try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, null); }
+                catch (Exception e) { Failure = e; }
+                Stopped.Set();
+            });
             Form = Until(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(), "the main window");
             if (Settings["SerialPort"] == null)
                 Pos = new TcpPos(Until(() => Connect((int)Settings["ListenerPort"]), "the TCP listener"));
@@ -76,8 +84,9 @@ namespace COM2IKKM.Tests
             if (Pos != null)
                 Pos.Ready();
             Ui(() => Form.Close());
-            Assert.True(UIThread.Join(60000), "the program did not stop");
+            Assert.True(Stopped.Wait(60000), "the program did not stop");
             Form = null;
+            Assert.Null(Failure);
         }
 
         public void Dispose()
@@ -98,6 +107,16 @@ namespace COM2IKKM.Tests
                 Thread.Sleep(100);
             }
             throw new TimeoutException("no " + aWhat + " after " + aSeconds + " s");
+        }
+
+        private static BlockingCollection<Action> StartUIThread()
+        {
+            var Work = new BlockingCollection<Action>();
+            var UIThread = new Thread(() => { foreach (Action Run in Work.GetConsumingEnumerable()) Run(); });
+            UIThread.IsBackground = true;
+            UIThread.SetApartmentState(ApartmentState.STA);
+            UIThread.Start();
+            return Work;
         }
 
         private static TcpClient Connect(int aPort)
