@@ -22,6 +22,11 @@ namespace COM2IKKM
             this.buttonReboot = new System.Windows.Forms.Button();
             this.buttonUpdate = new System.Windows.Forms.Button();
             this.propertyGridState = new System.Windows.Forms.PropertyGrid();
+            this.textBoxKKMPort = new System.Windows.Forms.TextBox();
+            this.buttonLoadTables = new System.Windows.Forms.Button();
+            this.comboBoxTables = new System.Windows.Forms.ComboBox();
+            this.dataGridViewTable = new System.Windows.Forms.DataGridView();
+            ((System.ComponentModel.ISupportInitialize)(this.dataGridViewTable)).BeginInit();
             this.SuspendLayout();
             // 
             // listBoxIKKM
@@ -64,6 +69,40 @@ namespace COM2IKKM
             this.propertyGridState.Size = new System.Drawing.Size(370, 330);
             this.propertyGridState.TabIndex = 4;
             // 
+            // textBoxKKMPort
+            // 
+            this.textBoxKKMPort.Location = new System.Drawing.Point(400, 219);
+            this.textBoxKKMPort.Name = "textBoxKKMPort";
+            this.textBoxKKMPort.Size = new System.Drawing.Size(110, 20);
+            this.textBoxKKMPort.TabIndex = 5;
+            // 
+            // buttonLoadTables
+            // 
+            this.buttonLoadTables.Location = new System.Drawing.Point(520, 216);
+            this.buttonLoadTables.Name = "buttonLoadTables";
+            this.buttonLoadTables.Size = new System.Drawing.Size(252, 28);
+            this.buttonLoadTables.TabIndex = 6;
+            this.buttonLoadTables.Text = "Загрузить таблицы из ККМ";
+            this.buttonLoadTables.Click += new System.EventHandler(this.buttonLoadTables_Click);
+            // 
+            // comboBoxTables
+            // 
+            this.comboBoxTables.DisplayMember = "Text";
+            this.comboBoxTables.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.comboBoxTables.Location = new System.Drawing.Point(400, 252);
+            this.comboBoxTables.Name = "comboBoxTables";
+            this.comboBoxTables.Size = new System.Drawing.Size(372, 21);
+            this.comboBoxTables.TabIndex = 7;
+            this.comboBoxTables.ValueMember = "Value";
+            this.comboBoxTables.SelectedIndexChanged += new System.EventHandler(this.comboBoxTables_SelectedIndexChanged);
+            // 
+            // dataGridViewTable
+            // 
+            this.dataGridViewTable.Location = new System.Drawing.Point(400, 282);
+            this.dataGridViewTable.Name = "dataGridViewTable";
+            this.dataGridViewTable.Size = new System.Drawing.Size(372, 264);
+            this.dataGridViewTable.TabIndex = 8;
+            // 
             // MainForm
             // 
             this.ClientSize = new System.Drawing.Size(784, 558);
@@ -72,12 +111,18 @@ namespace COM2IKKM
             this.Controls.Add(this.buttonReboot);
             this.Controls.Add(this.buttonUpdate);
             this.Controls.Add(this.propertyGridState);
+            this.Controls.Add(this.textBoxKKMPort);
+            this.Controls.Add(this.buttonLoadTables);
+            this.Controls.Add(this.comboBoxTables);
+            this.Controls.Add(this.dataGridViewTable);
             this.Name = "MainForm";
             this.Text = "COM2IKKM";
             this.Load += new System.EventHandler(this.MainForm_Load);
             this.Shown += new System.EventHandler(this.MainForm_Shown);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
+            ((System.ComponentModel.ISupportInitialize)(this.dataGridViewTable)).EndInit();
             this.ResumeLayout(false);
+            this.PerformLayout();
         }
 
         #endregion
@@ -87,5 +132,9 @@ namespace COM2IKKM
         private System.Windows.Forms.Button buttonReboot;
         private System.Windows.Forms.Button buttonUpdate;
         private System.Windows.Forms.PropertyGrid propertyGridState;
+        private System.Windows.Forms.TextBox textBoxKKMPort;
+        private System.Windows.Forms.Button buttonLoadTables;
+        private System.Windows.Forms.ComboBox comboBoxTables;
+        private System.Windows.Forms.DataGridView dataGridViewTable;
     }
 }

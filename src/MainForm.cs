@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -34,6 +35,7 @@ namespace COM2IKKM
             checkBoxAutoStart.Checked = GB.Settings.AutoStart;
             checkBoxAutoStart.CheckedChanged += checkBoxAutoStart_CheckedChanged;
             propertyGridState.SelectedObject = GB.ECRStatus;
+            ShowTables();
         }
 
         // Обращения к iKKM прокачивают сообщения (DoEvents), поэтому выполняются после показа окна
@@ -71,6 +73,27 @@ namespace COM2IKKM
         private void AddIKKMMessage(object aMessage)
         {
             listBoxIKKM.Items.Add(aMessage);
+        }
+
+        // Список таблиц ККМ и содержимое выбранной таблицы
+        private void ShowTables()
+        {
+            comboBoxTables.DataSource = GB.KKMTables.TableName.Where(t => t != null).ToList();
+        }
+
+        private void comboBoxTables_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            ShtrihMTableParam Table = comboBoxTables.SelectedItem as ShtrihMTableParam;
+            if (Table != null)
+                dataGridViewTable.DataSource = GB.KKMTables.Data[Table.Value];
+        }
+
+        private void buttonLoadTables_Click(object sender, EventArgs e)
+        {
+            GB.KKMTables.LoadFromHardWare(textBoxKKMPort.Text);
+            GB.KKMTables.LoadDataFromHardWare(textBoxKKMPort.Text);
+            GB.KKMTables.SaveToFile();
+            ShowTables();
         }
 
         private void checkBoxAutoStart_CheckedChanged(object sender, EventArgs e)

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -33,7 +34,7 @@ namespace COM2IKKM.Tests
         private readonly ManualResetEventSlim Stopped = new ManualResetEventSlim();
         private Exception Failure;
 
-        public Bridge(object aSettings = null, bool aFresh = true)
+        public Bridge(object aSettings = null, PosLink aPos = null, bool aFresh = true)
         {
             if (aFresh)
                 foreach (string Name in new[] { "IKKMBridge.json", "ShtrihState.json", "ShtrihTables.json" })
@@ -52,8 +53,7 @@ namespace COM2IKKM.Tests
                 Stopped.Set();
             });
             Form = Until(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(), "the main window");
-            if (Settings["SerialPort"] == null)
-                Pos = new TcpPos(Until(() => Connect((int)Settings["ListenerPort"]), "the TCP listener"));
+            Pos = aPos ?? new TcpPos(Until(() => Connect((int)Settings["ListenerPort"]), "the TCP listener"));
         }
 
         public static string FilePath(string aName)
@@ -86,6 +86,9 @@ namespace COM2IKKM.Tests
             Ui(() => Form.Close());
             Assert.True(Stopped.Wait(60000), "the program did not stop");
             Form = null;
+            // What the end of the program's process would close: the next run opens its own register port
+            if (GB.SerialConnector != null)
+                GB.SerialConnector.Close();
             Assert.Null(Failure);
         }
 
@@ -134,28 +137,43 @@ namespace COM2IKKM.Tests
         }
     }
 
-    /// <summary>The iKKM stand-in (stubs/ikkm_stub.py) with what it printed.</summary>
-    public sealed class IKKMStandIn : IDisposable
+    /// <summary>A stand-in of stubs/ run by python3, with the lines it printed.</summary>
+    public class StandIn : IDisposable
     {
         private readonly Process Server;
         private readonly List<string> Lines = new List<string>();
 
-        public IKKMStandIn()
+        protected StandIn(string aScript, string aReady)
         {
-            Server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Bridge.Root, "stubs", "ikkm_stub.py") + "\"")
+            Server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Bridge.Root, "stubs", aScript) + "\"")
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8
             });
             Server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Lines) Lines.Add(e.Data); };
             Server.BeginOutputReadLine();
-            Bridge.Until(() => Output("iKKM stand-in").FirstOrDefault(), "iKKM stand-in", 10);
+            Bridge.Until(() => Output(aReady).FirstOrDefault(), aScript, 10);
         }
 
         public List<string> Output(string aPrefix)
         {
             lock (Lines)
                 return Lines.Where(l => l.StartsWith(aPrefix)).Select(l => l.Substring(aPrefix.Length).Trim()).ToList();
+        }
+
+        public void Dispose()
+        {
+            Server.Kill();
+            Server.WaitForExit();
+        }
+    }
+
+    /// <summary>The iKKM stand-in (stubs/ikkm_stub.py) with what it printed.</summary>
+    public sealed class IKKMStandIn : StandIn
+    {
+        public IKKMStandIn() : base("ikkm_stub.py", "iKKM stand-in")
+        {
         }
 
         /// <summary>The texts the register printed.</summary>
@@ -179,11 +197,34 @@ namespace COM2IKKM.Tests
             using (var Client = new System.Net.WebClient())
                 return Encoding.UTF8.GetString(Client.UploadValues("http://127.0.0.1:8080/" + aCommand, Values));
         }
+    }
 
-        public void Dispose()
+    /// <summary>The Shtrih-M register stand-in (stubs/shtrih_register.py) on a pseudo-terminal.</summary>
+    public sealed class RegisterStandIn : StandIn
+    {
+        public RegisterStandIn() : base("shtrih_register.py", "PORT")
         {
-            Server.Kill();
-            Server.WaitForExit();
+        }
+
+        public string Port
+        {
+            get { return Output("PORT").Single(); }
+        }
+
+        /// <summary>The value it answered for a field of a table row.</summary>
+        public JToken Value(int aTable, int aRow, int aField)
+        {
+            return JToken.Parse(Output(string.Format("VALUE {0} {1} {2} ", aTable, aRow, aField)).Single());
+        }
+
+        /// <summary>Loads its tables with the window's port box and button.</summary>
+        public void LoadInto(Bridge aBridge)
+        {
+            aBridge.Ui(() =>
+            {
+                aBridge.Control<TextBox>("textBoxKKMPort").Text = Port;
+                aBridge.Control<Button>("buttonLoadTables").PerformClick();
+            });
         }
     }
 
@@ -327,5 +368,67 @@ namespace COM2IKKM.Tests
         {
             Client.Close();
         }
+    }
+
+    /// <summary>A POS on a pseudo-terminal made with libc; the bridge opens its other end, Name.</summary>
+    public sealed class PtyPos : PosLink
+    {
+        public readonly string Name;
+        private readonly int Master, Slave;
+
+        public PtyPos()
+        {
+            Master = posix_openpt(O_RDWR | O_NOCTTY);
+            Assert.True(Master >= 0 && grantpt(Master) == 0 && unlockpt(Master) == 0, "no pseudo-terminal");
+            Name = Marshal.PtrToStringAnsi(ptsname(Master));
+            // Raw from the start, as a serial line is: no echo of what the POS sends first
+            Slave = open(Name, O_RDWR | O_NOCTTY);
+            byte[] Termios = new byte[256];
+            tcgetattr(Slave, Termios);
+            cfmakeraw(Termios);
+            tcsetattr(Slave, 0, Termios);
+        }
+
+        public override void Write(params byte[] aBytes)
+        {
+            write(Master, aBytes, (IntPtr)aBytes.Length);
+        }
+
+        public override int Read(int aTimeout)
+        {
+            PollFd[] Fds = { new PollFd { Fd = Master, Events = 1 } };
+            byte[] Byte = new byte[1];
+            if (poll(Fds, 1, aTimeout) <= 0 || (long)read(Master, Byte, (IntPtr)1) != 1)
+                return -1;
+            return Byte[0];
+        }
+
+        public override void Dispose()
+        {
+            close(Slave);
+            close(Master);
+        }
+
+        const int O_RDWR = 2, O_NOCTTY = 0x100;
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct PollFd
+        {
+            public int Fd;
+            public short Events, Revents;
+        }
+
+        [DllImport("libc")] static extern int posix_openpt(int flags);
+        [DllImport("libc")] static extern int grantpt(int fd);
+        [DllImport("libc")] static extern int unlockpt(int fd);
+        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] static extern int open(string path, int flags);
+        [DllImport("libc")] static extern int close(int fd);
+        [DllImport("libc")] static extern int tcgetattr(int fd, byte[] termios);
+        [DllImport("libc")] static extern void cfmakeraw(byte[] termios);
+        [DllImport("libc")] static extern int tcsetattr(int fd, int actions, byte[] termios);
+        [DllImport("libc")] static extern int poll([In, Out] PollFd[] fds, uint count, int timeout);
+        [DllImport("libc")] static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
+        [DllImport("libc")] static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
     }
 }

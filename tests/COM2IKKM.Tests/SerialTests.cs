@@ -1,0 +1,81 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace COM2IKKM.Tests
+{
+    /// <summary>The jobs on a serial line: the register tables loaded from a register, and the POS link.</summary>
+    public class SerialTests
+    {
+        [Fact]
+        public void TablesLoadFromTheRegisterIntoTheFileAndTheView()
+        {
+            using (var register = new RegisterStandIn())
+            using (new IKKMStandIn())
+            {
+                using (var bridge = new Bridge())
+                {
+                    register.LoadInto(bridge);
+                    Assert.Equal((string)register.Value(4, 3, 1), (string)Bridge.ReadJson("ShtrihTables.json")["Data"][4][2]["Строка"]);
+                }
+                using (var bridge = new Bridge(aFresh: false))
+                {
+                    DataTable shown = null;
+                    bridge.Ui(() =>
+                    {
+                        var tables = bridge.Control<ComboBox>("comboBoxTables");
+                        Assert.Equal(9, tables.Items.Count);
+                        tables.SelectedIndex = 1;
+                        shown = (DataTable)bridge.Control<DataGridView>("dataGridViewTable").DataSource;
+                    });
+                    Assert.Equal(30, shown.Rows.Count);
+                    Assert.Equal((int)register.Value(2, 5, 1), System.Convert.ToInt32(shown.Rows[4]["Пароль"]));
+                    Assert.Equal((string)register.Value(2, 5, 2), shown.Rows[4]["Имя"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void PosReadsAndWritesTheLoadedTables()
+        {
+            using (var register = new RegisterStandIn())
+            using (new IKKMStandIn())
+            using (var bridge = new Bridge())
+            {
+                register.LoadInto(bridge);
+                var pos = bridge.Pos;
+                byte[] table = pos.Command(0x2D, 4);
+                Assert.Equal("Текст в чеке", PosLink.Cp1251.GetString(table, 2, 40).TrimEnd('\0'));
+                Assert.Equal(16, BitConverter.ToUInt16(table, 42));
+                Assert.Equal(1, table[44]);
+                byte[] field = pos.Command(0x2E, 2, 1);
+                Assert.Equal("Пароль", PosLink.Cp1251.GetString(field, 2, 40).TrimEnd('\0'));
+                Assert.Equal(new byte[] { 0, 4 }, field.Skip(42).Take(2));
+                Assert.Equal((int)register.Value(2, 5, 1), BitConverter.ToInt32(pos.Command(0x1F, 2, 5, 0, 1), 2));
+
+                Assert.Equal(0, pos.Command(0x1E, new byte[] { 4, 3, 0, 1 }.Concat(PosLink.Text("Спасибо за покупку")).ToArray())[1]);
+                Assert.Equal("Спасибо за покупку", (string)Bridge.ReadJson("ShtrihTables.json")["Data"][4][2]["Строка"]);
+                byte[] text = pos.Command(0x1F, 4, 3, 0, 1);
+                Assert.Equal("Спасибо за покупку", PosLink.Cp1251.GetString(text, 2, text.Length - 2));
+            }
+        }
+
+        [Fact]
+        public void PosOnASerialPortIsAnswered()
+        {
+            using (var ikkm = new IKKMStandIn())
+            using (var pos = new PtyPos())
+            using (var bridge = new Bridge(new { SerialPort = pos.Name }, pos))
+            {
+                Assert.Equal(ShtrihMCommand.ECR_ST_SHIFTCLOSED, pos.Command(0x11)[15]);
+                pos.OpenCheck(0);
+                pos.Line(0x80, 1000, 100, "Хлеб");
+                Assert.Equal(0, pos.CloseCheck(100)[1]);
+                Assert.Equal("100", (string)Assert.Single(ikkm.Requests("api"))["sale"]);
+                Assert.Equal(100, BitConverter.ToInt64(pos.Command(0xAE).Skip(4).Take(6).Concat(new byte[2]).ToArray(), 0));
+            }
+        }
+    }
+}
