@@ -81,9 +81,15 @@ namespace COM2IKKM.Tests
         {
             if (Form == null)
                 return;
-            if (Pos != null)
-                Pos.Ready();
-            Ui(() => Form.Close());
+            try
+            {
+                if (Pos != null)
+                    Pos.Ready();
+            }
+            finally
+            {
+                Ui(() => Form.Close());
+            }
             Assert.True(Stopped.Wait(60000), "the program did not stop");
             Form = null;
             // What the end of the program's process would close: the next run opens its own register port

@@ -84,6 +84,7 @@ namespace COM2IKKM.Tests
                 Assert.Contains("Молоко", (string)sale["print"]);
                 Assert.Equal(1, (int)Bridge.ReadJson("IKKMBridge.json")["WebApiKEY"]);
                 Assert.Equal(200, pos.CashRegister(193));
+                Assert.Equal(1, System.BitConverter.ToUInt16(pos.Command(0x1B, 152), 3));
 
                 pos.OpenCheck(0);
                 pos.Line(0x80, 1000, 100, "Хлеб");

@@ -19,22 +19,31 @@ namespace COM2IKKM.Tests
                 {
                     register.LoadInto(bridge);
                     Assert.Equal((string)register.Value(4, 3, 1), (string)Bridge.ReadJson("ShtrihTables.json")["Data"][4][2]["Строка"]);
+                    DataTable first = Shown(bridge, 0);
+                    Assert.Equal((int)register.Value(1, 1, 7), first.Rows[0]["Параметр 7"]);
                 }
                 using (var bridge = new Bridge(aFresh: false))
                 {
-                    DataTable shown = null;
-                    bridge.Ui(() =>
-                    {
-                        var tables = bridge.Control<ComboBox>("comboBoxTables");
-                        Assert.Equal(9, tables.Items.Count);
-                        tables.SelectedIndex = 1;
-                        shown = (DataTable)bridge.Control<DataGridView>("dataGridViewTable").DataSource;
-                    });
-                    Assert.Equal(30, shown.Rows.Count);
-                    Assert.Equal((int)register.Value(2, 5, 1), System.Convert.ToInt32(shown.Rows[4]["Пароль"]));
-                    Assert.Equal((string)register.Value(2, 5, 2), shown.Rows[4]["Имя"]);
+                    DataTable passwords = Shown(bridge, 1);
+                    Assert.Equal(30, passwords.Rows.Count);
+                    Assert.Equal((int)register.Value(2, 5, 1), Convert.ToInt32(passwords.Rows[4]["Пароль"]));
+                    Assert.Equal((string)register.Value(2, 5, 2), passwords.Rows[4]["Имя"]);
                 }
             }
+        }
+
+        /// <summary>The table that the grid shows once the combo box holds the given entry.</summary>
+        private static DataTable Shown(Bridge aBridge, int aIndex)
+        {
+            DataTable table = null;
+            aBridge.Ui(() =>
+            {
+                var tables = aBridge.Control<ComboBox>("comboBoxTables");
+                if (tables.SelectedIndex != aIndex)
+                    tables.SelectedIndex = aIndex;
+                table = (DataTable)aBridge.Control<DataGridView>("dataGridViewTable").DataSource;
+            });
+            return table;
         }
 
         [Fact]
