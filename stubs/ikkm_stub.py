@@ -97,8 +97,6 @@ class Register:
         self.cash += -cash if kind in CASH_OUT else cash
         self.cheques += 1
         self.printed(fields.get("print", ""))
-        if "itemdata" in fields:
-            print("ITEMDATA " + json.dumps(fields["itemdata"]), flush=True)
         return self.next_key()
 
     def handle(self, command, query, fields):

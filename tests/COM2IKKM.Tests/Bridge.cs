@@ -255,10 +255,7 @@ namespace COM2IKKM.Tests
         public static byte[] Frame(byte aCommand, params byte[] aParams)
         {
             byte[] Data = new byte[] { aCommand, 30, 0, 0, 0 }.Concat(aParams).ToArray();
-            byte Lrc = (byte)Data.Length;
-            foreach (byte b in Data)
-                Lrc ^= b;
-            return new byte[] { STX, (byte)Data.Length }.Concat(Data).Concat(new[] { Lrc }).ToArray();
+            return ShtrihMCommand.AssembleMessage(new byte[] { STX, (byte)Data.Length }, Data);
         }
 
         /// <summary>Reads ACK and an answer frame; returns its data (command, error code, ...).</summary>
