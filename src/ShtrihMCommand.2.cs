@@ -2167,7 +2167,8 @@ namespace COM2IKKM
         public static byte[] OpenShift_E0H(byte[] aCommandIN)      // Открыть смену
         {
             byte[] Header = { STX, 0x00 };          // STX, DataLength
-            byte[] Data = new byte[2];              // Cmd, CommandPassword
+            byte[] Data = new byte[3];              // Cmd, StatusCode, CommandPassword
+            byte StatusCode = 0x00;
             byte LRC = 0x00;
             byte[] Command = new byte[Header.Length + Data.Length + 1];      // +LRC
             GB.IKKMLogger("CMD=OpenShift_E0H");
@@ -2178,7 +2179,8 @@ namespace COM2IKKM
 
             Header[1] = (byte)Data.Length;
             Data[0] = OPEN_SHIFT;
-            Data[1] = CommandPassword;
+            Data[1] = StatusCode;
+            Data[2] = CommandPassword;
 
             Buffer.BlockCopy(Header, 0, Command, 0, 2);
             Buffer.BlockCopy(Data, 0, Command, 2, Data.Length);

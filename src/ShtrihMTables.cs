@@ -342,7 +342,8 @@ namespace COM2IKKM
             byte[] Message = null;
             bool LRes = false;
 
-            OpenPort(aSerialPort);
+            if (OpenPort(aSerialPort) == null)
+                return;
 
             // An ACK plus ENQ/NAK exchange first clears any reply still waiting; with no NAK
             // within the timeout nothing is read.
@@ -387,7 +388,8 @@ namespace COM2IKKM
             bool LRes = false;
 
             GB.ShtrihMLogger("=================================== Load table data ==============================================");
-            OpenPort(aSerialPort);
+            if (OpenPort(aSerialPort) == null)
+                return;
 
             SendACK();
 

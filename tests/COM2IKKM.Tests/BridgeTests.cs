@@ -217,6 +217,14 @@ namespace COM2IKKM.Tests
         }
 
         [Fact]
+        public void OpenShiftAnswersStatusZero()
+        {
+            using (new IKKMStandIn())
+            using (var bridge = new Bridge())
+                Assert.Equal(new byte[] { 0xE0, 0, 1 }, bridge.Pos.Command(0xE0));
+        }
+
+        [Fact]
         public void DeviceCommandsReachTheIKKM()
         {
             using (var ikkm = new IKKMStandIn())

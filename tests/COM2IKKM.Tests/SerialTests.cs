@@ -32,6 +32,23 @@ namespace COM2IKKM.Tests
             }
         }
 
+        [Fact]
+        public void LoadFromAPortThatDoesNotExistKeepsTheWindowAndTheTables()
+        {
+            using (new IKKMStandIn())
+            using (var bridge = new Bridge())
+            {
+                DataTable before = Shown(bridge, 1);
+                bridge.Ui(() =>
+                {
+                    bridge.Control<TextBox>("textBoxKKMPort").Text = "/dev/ttyNONE";
+                    bridge.Control<Button>("buttonLoadTables").PerformClick();
+                });
+                Assert.True(bridge.Form.Visible);
+                Assert.Same(before, Shown(bridge, 1));
+            }
+        }
+
         /// <summary>The table that the grid shows once the combo box holds the given entry.</summary>
         private static DataTable Shown(Bridge aBridge, int aIndex)
         {
