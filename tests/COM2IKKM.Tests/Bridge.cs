@@ -77,6 +77,16 @@ namespace COM2IKKM.Tests
             Form.Invoke(aAction);
         }
 
+        /// <summary>Loads the register tables from a port with the window's port box and button.</summary>
+        public void LoadTables(string aPort)
+        {
+            Ui(() =>
+            {
+                Control<TextBox>("textBoxKKMPort").Text = aPort;
+                Control<Button>("buttonLoadTables").PerformClick();
+            });
+        }
+
         public void Close()
         {
             if (Form == null)
@@ -221,16 +231,6 @@ namespace COM2IKKM.Tests
         public JToken Value(int aTable, int aRow, int aField)
         {
             return JToken.Parse(Output(string.Format("VALUE {0} {1} {2} ", aTable, aRow, aField)).Single());
-        }
-
-        /// <summary>Loads its tables with the window's port box and button.</summary>
-        public void LoadInto(Bridge aBridge)
-        {
-            aBridge.Ui(() =>
-            {
-                aBridge.Control<TextBox>("textBoxKKMPort").Text = Port;
-                aBridge.Control<Button>("buttonLoadTables").PerformClick();
-            });
         }
     }
 

@@ -17,7 +17,7 @@ namespace COM2IKKM.Tests
             {
                 using (var bridge = new Bridge())
                 {
-                    register.LoadInto(bridge);
+                    bridge.LoadTables(register.Port);
                     Assert.Equal((string)register.Value(4, 3, 1), (string)Bridge.ReadJson("ShtrihTables.json")["Data"][4][2]["Строка"]);
                     DataTable first = Shown(bridge, 0);
                     Assert.Equal((int)register.Value(1, 1, 7), first.Rows[0]["Параметр 7"]);
@@ -39,11 +39,7 @@ namespace COM2IKKM.Tests
             using (var bridge = new Bridge())
             {
                 DataTable before = Shown(bridge, 1);
-                bridge.Ui(() =>
-                {
-                    bridge.Control<TextBox>("textBoxKKMPort").Text = "/dev/ttyNONE";
-                    bridge.Control<Button>("buttonLoadTables").PerformClick();
-                });
+                bridge.LoadTables("/dev/ttyNONE");
                 Assert.True(bridge.Form.Visible);
                 Assert.Same(before, Shown(bridge, 1));
             }
@@ -70,7 +66,7 @@ namespace COM2IKKM.Tests
             using (new IKKMStandIn())
             using (var bridge = new Bridge())
             {
-                register.LoadInto(bridge);
+                bridge.LoadTables(register.Port);
                 var pos = bridge.Pos;
                 byte[] table = pos.Command(0x2D, 4);
                 Assert.Equal("Текст в чеке", PosLink.Cp1251.GetString(table, 2, 40).TrimEnd('\0'));
