@@ -2211,7 +2211,7 @@ namespace COM2IKKM
             Data[0] = GET_RECORDCOUNT_FP;
             Data[1] = StatusCode;
             Data[2] = CommandPassword;
-            SetDouble_2Buffer(Data, 3, FiscalTotalSum);
+            SetInt64_2Buffer(Data, 3, (long)FiscalTotalSum);
             Buffer.BlockCopy(EmptySum, 0, Data, 11, EmptySum.Length);
             Buffer.BlockCopy(EmptySum, 0, Data, 17, EmptySum.Length);
             Buffer.BlockCopy(EmptySum, 0, Data, 23, EmptySum.Length);

@@ -97,6 +97,7 @@ namespace COM2IKKM.Tests
                 Assert.Equal(0, pos.CloseCheck(100)[1]);
                 Assert.Equal("100", (string)Assert.Single(ikkm.Requests("api"))["sale"]);
                 Assert.Equal(100, BitConverter.ToInt64(pos.Command(0xAE).Skip(4).Take(6).Concat(new byte[2]).ToArray(), 0));
+                Assert.Equal(100, BitConverter.ToInt64(pos.Command(0x62).Skip(3).Take(8).ToArray(), 0));
             }
         }
     }
