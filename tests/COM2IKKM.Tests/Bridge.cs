@@ -401,7 +401,9 @@ namespace COM2IKKM.Tests
         {
             PollFd[] Fds = { new PollFd { Fd = Master, Events = 1 } };
             byte[] Byte = new byte[1];
-            if (poll(Fds, 1, aTimeout) <= 0 || (long)read(Master, Byte, (IntPtr)1) != 1)
+            int Ready;
+            while ((Ready = poll(Fds, 1, aTimeout)) < 0 && Marshal.GetLastWin32Error() == EINTR) { }
+            if (Ready <= 0 || (long)read(Master, Byte, (IntPtr)1) != 1)
                 return -1;
             return Byte[0];
         }
@@ -412,7 +414,7 @@ namespace COM2IKKM.Tests
             close(Master);
         }
 
-        const int O_RDWR = 2, O_NOCTTY = 0x100;
+        const int O_RDWR = 2, O_NOCTTY = 0x100, EINTR = 4;
 
         [StructLayout(LayoutKind.Sequential)]
         struct PollFd
@@ -430,7 +432,7 @@ namespace COM2IKKM.Tests
         [DllImport("libc")] static extern int tcgetattr(int fd, byte[] termios);
         [DllImport("libc")] static extern void cfmakeraw(byte[] termios);
         [DllImport("libc")] static extern int tcsetattr(int fd, int actions, byte[] termios);
-        [DllImport("libc")] static extern int poll([In, Out] PollFd[] fds, uint count, int timeout);
+        [DllImport("libc", SetLastError = true)] static extern int poll([In, Out] PollFd[] fds, uint count, int timeout);
         [DllImport("libc")] static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
         [DllImport("libc")] static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
     }
