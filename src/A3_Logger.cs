@@ -144,7 +144,7 @@ namespace COM2IKKM
         public void OpenFileWithCheckSize(string aPath)
         {
             FileInfo fi = new FileInfo(aPath);
-            string dName = System.IO.Path.GetDirectoryName(aPath)+@"\";
+            string dName = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(aPath))+@"\";
             string fName = System.IO.Path.GetFileName(aPath);
             // Archive name gets a minute-resolution prefix, so a second rotation in the same
             // minute deletes the earlier archive.

@@ -196,18 +196,24 @@ namespace COM2IKKM
                                 packetLen = _sp.ReadByte();
 
                                 pData = new byte[packetLen];
-                                _sp.Read(pData, 0, packetLen);
+                                for (int readCount = 0; readCount < packetLen; )
+                                    readCount += _sp.Read(pData, readCount, packetLen - readCount);
 
                                 LastMessageID = pData[0];
 
                                 lrc = _sp.ReadByte();
 
                                 GB.ShtrihMLogger("POS> CMD=" + LastMessageID.ToString() + " DATA=<" + ShtrihMCommand.ToHexString(pData) + ">");
+                                if (lrc != ShtrihMCommand.AssembleMessage(new byte[] { SH_DEV_STX, (byte)packetLen }, pData)[packetLen + 2])
+                                {
+                                    ReturnNAK(); // Неверная контрольная сумма: Pos повторит команду
+                                    break;
+                                }
                                 if((LastMessageID != SH_PrintString) && (LastMessageID != SH_PrintStringWithFont))
                                   ShtrihMCommand.SendPrintBuffer();
                                 LastTimeCommandReceive = DateTime.Now;
                                 
-                                if (CurrentState == ShtrihMState.Idle)
+                                if ((CurrentState == ShtrihMState.Idle) || (CurrentState == ShtrihMState.SendAnswer))
                                 {
                                     GB.IKKMLogger("-");
                                     LastRcvCommand = pData;
@@ -218,7 +224,7 @@ namespace COM2IKKM
                                 }
                                 else // На данный момент команда занята процессом печати
                                 {
-                                    ReturnACK();
+                                    ReturnNAK();
                                 }
                                 break;
                             }
@@ -262,6 +268,7 @@ namespace COM2IKKM
             catch (Exception ex)
             {
                 rcvData = ShtrihMCommand.ReturnERROR(LastRcvCommand, ShtrihMCommand.SH_ERROR_HARDWARE);
+                LastResponce = rcvData;
                 _sp.Write(rcvData, 0, rcvData.Length);
                 WaitSndBytes(1000);
                 GB.ShtrihMLogger("ReadCommandCycle error=" + ex.Message);

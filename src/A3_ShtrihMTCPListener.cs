@@ -97,6 +97,7 @@ namespace COM2IKKM
                 COMClient = server.AcceptTcpClient();
                 COMClient.NoDelay = true;
                 stream = COMClient.GetStream();
+                CurrentState = ShtrihMState.Start;
                 GB.IKKMLogger("CheckConnection <Соединение установлено!>");
                 return true;
             }
@@ -112,6 +113,9 @@ namespace COM2IKKM
                 _timer.Stop();
             if (server != null)
                 server.Stop();
+            if (COMClient != null)
+                COMClient.Close();
+            COMClient = null;
         }
         private static void ReadShtrihMPort()
         {
@@ -193,13 +197,19 @@ namespace COM2IKKM
                             {
                                 packetLen = stream.ReadByte();
                                 pData = new byte[packetLen];
-                                stream.Read(pData, 0, packetLen);
+                                for (int readCount = 0, lastRead = 1; (readCount < packetLen) && (lastRead > 0); readCount += lastRead)
+                                    lastRead = stream.Read(pData, readCount, packetLen - readCount);
                                 cmdID = pData[0];
                                 lrc = stream.ReadByte();
  
                                 GB.ShtrihMLogger("POS> CMD=" + cmdID.ToString() + " DATA=<" + ShtrihMCommand.ToHexString(pData) + ">");
+                                if (lrc != ShtrihMCommand.AssembleMessage(new byte[] { SH_DEV_STX, (byte)packetLen }, pData)[packetLen + 2])
+                                {
+                                    ReturnNAK(); // Неверная контрольная сумма: Pos повторит команду
+                                    break;
+                                }
 
-                                if (CurrentState == ShtrihMState.Idle)
+                                if ((CurrentState == ShtrihMState.Idle) || (CurrentState == ShtrihMState.SendAnswer))
                                 {
                                     LastRcvCommand = pData;
                                     ReturnACK();
@@ -228,6 +238,8 @@ namespace COM2IKKM
             catch (Exception ex)
             {
                 GB.ShtrihMLogger("ReadCommand error! " + ex.Message);
+                if (CurrentState == ShtrihMState.Process)
+                    CurrentState = ShtrihMState.Idle;
                 ReturnNAK();
             }
         }

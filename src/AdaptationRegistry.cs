@@ -22,9 +22,9 @@ namespace COM2IKKM
             regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\WinLogon", true);
             // Remembers the previous shell only the first time, so RemoveMyProcess can restore it.
             if (GB.Settings.AfterStartProcess == "") { GB.Settings.AfterStartProcess = regKey.GetValue("Shell", "").ToString(); }
-            // With AutoStart off, this still rewrites Shell whenever the saved value differs from
-            // this executable's path.
-            if (GB.Settings.AutoStart || (GB.Settings.AfterStartProcess != reIKKMversion))
+            // Shell is rewritten only with AutoStart on, and not when the saved shell is this
+            // executable itself.
+            if (GB.Settings.AutoStart && (GB.Settings.AfterStartProcess != reIKKMversion))
             {
                 regKey.SetValue("Shell", reIKKMversion);
                 GB.IKKMLogInfo("Autostart registry set to=" + reIKKMversion);

@@ -188,8 +188,8 @@ namespace COM2IKKM
         }
 
         /// <summary>
-        /// Rebuilds shift state and register totals from IKKMCurrentShiftInfo. If dateOpen is
-        /// missing, DateTime.Parse("") throws out of this method.
+        /// Rebuilds shift state and register totals from IKKMCurrentShiftInfo. A missing dateOpen
+        /// (a closed shift) counts from DateTime.MinValue.
         /// </summary>
         public static void LoadCashRegister()
         {
@@ -198,7 +198,8 @@ namespace COM2IKKM
 
             shiftState = GB.GetCurrentShiftValueStr("shiftState");
             openedTime = GB.GetCurrentShiftValueStr("dateOpen");
-            DateTime d1 = DateTime.Parse(openedTime);
+            DateTime d1;
+            DateTime.TryParse(openedTime, out d1);
             TimeSpan T1 = DateTime.Now - d1;
             SetShiftState(T1, shiftState);
 
@@ -288,10 +289,10 @@ namespace COM2IKKM
             ECRStatus.CurrentShiftNumber = (ushort)GB.GetInfoValue("currentShiftID");
             string s1 = GetInfoValueStr("factorySerialNumber");
             // Keeps the last 8 characters, for example "0001234567890" becomes "34567890".
-            // UInt32.Parse throws on an empty or non-numeric value.
+            // An empty or non-numeric value gives 0.
             if (s1.Length > 8) // Только последние 8 символов 
                 s1 = s1.Substring(s1.Length - 8);
-            CurrentSerialNumber = (uint)UInt32.Parse(s1);
+            UInt32.TryParse(s1, out CurrentSerialNumber);
         }
 
 
@@ -302,9 +303,8 @@ namespace COM2IKKM
             {
                 string ss = IKKMInfo.SelectToken("lastClosedChequeId").ToString();
                 res = int.Parse(ss);
-                // Note the modulus is 65535, not 65536: 65535 stays 65535, but 65536 becomes 1 and
-                // 131070 becomes 0.
-                if (res > 65535) res = res % 65535; // Ushort
+                // Wraps into 16 bits: 65535 stays 65535, 65536 becomes 0 and 131070 becomes 65534.
+                if (res > 65535) res = res % 65536; // Ushort
                 return (ushort)res;
             }
             catch (Exception Ex)

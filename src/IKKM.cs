@@ -85,9 +85,10 @@ namespace COM2IKKM
                 if (wex.Response != null)
                 {
                     responsebody = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
-                    // An HTTP error body is expected to be a bare integer code; a non-numeric body
-                    // throws here and is not caught by the handler below.
-                    retval = Convert.ToInt32(responsebody);
+                    // An HTTP error body is expected to be a bare integer code; any other body,
+                    // such as an error page, counts as -200.
+                    if (!Int32.TryParse(responsebody, out retval))
+                        retval = -200;
                     GB.IKKMLogger("CallWebAPI(" + aCommand + ">" + aBaseValue + ") ошибка=" + retval.ToString() + " " + IKKMErrors.Error(retval));
                     return retval;
                 }
@@ -405,7 +406,8 @@ namespace COM2IKKM
         /// <returns></returns>
         public int Sale(Check aCheck)
         {
-            int result = 0;
+            // A failure before the register answers is not taken for a sale
+            int result = -200;
             string requestbody = "";
             double SaleSum = 0;
             string jsonresponsebody = "";
@@ -512,11 +514,11 @@ namespace COM2IKKM
                     GB.Settings.WebApiKEY = result;
 
                     // Local counters are updated only after the register accepted the check; sales
-                    // and cash on hand both grow by the net sum, while card, container and credit
-                    // tenders go to their own counters.
+                    // grow by the net sum and cash on hand by its cash part, while card, container
+                    // and credit tenders go to their own counters.
                     GB.ECRStatus.CR[185] += (decimal)aCheck.DiscountTotalSum();
                     GB.ECRStatus.CR[193] += (decimal)SaleSum;
-                    GB.ECRStatus.CR[241] += (decimal)SaleSum;
+                    GB.ECRStatus.CR[241] += (decimal)(SaleSum - aCheck.Sum2 - aCheck.Sum3 - aCheck.Sum4);
                     GB.ECRStatus.CR[197] += (decimal)aCheck.Sum2;
                     GB.ECRStatus.CR[201] += (decimal)aCheck.Sum3;
                     GB.ECRStatus.CR[205] += (decimal)aCheck.Sum4;
@@ -578,8 +580,8 @@ namespace COM2IKKM
                 GB.Settings.WebApiKEY = result;
 
                 GB.ECRStatus.CR[194] += (decimal)aCheck.TotalCheckSum;
-                // A purchase takes its total out of the running cash counter 241.
-                GB.ECRStatus.CR[241] -= (decimal)aCheck.TotalCheckSum;
+                // A purchase takes its cash part out of the running cash counter 241.
+                GB.ECRStatus.CR[241] -= (decimal)(aCheck.TotalCheckSum - aCheck.Sum2 - aCheck.Sum3 - aCheck.Sum4);
                 GB.ECRStatus.CR[198] += (decimal)aCheck.Sum2;
                 GB.ECRStatus.CR[202] += (decimal)aCheck.Sum3;
                 GB.ECRStatus.CR[206] += (decimal)aCheck.Sum4;
@@ -638,8 +640,8 @@ namespace COM2IKKM
                 GB.Settings.WebApiKEY = result;
 
                 GB.ECRStatus.CR[195] += (decimal)aCheck.TotalCheckSum;
-                // A sale return takes its total out of the running cash counter 241.
-                GB.ECRStatus.CR[241] -= (decimal)aCheck.TotalCheckSum;
+                // A sale return takes its cash part out of the running cash counter 241.
+                GB.ECRStatus.CR[241] -= (decimal)(aCheck.TotalCheckSum - aCheck.Sum2 - aCheck.Sum3 - aCheck.Sum4);
                 GB.ECRStatus.CR[199] += (decimal)aCheck.Sum2;
                 GB.ECRStatus.CR[203] += (decimal)aCheck.Sum3;
                 GB.ECRStatus.CR[207] += (decimal)aCheck.Sum4;
@@ -1003,7 +1005,8 @@ namespace COM2IKKM
                 if (wex.Response != null)
                 {
                     responsebody = new StreamReader(wex.Response.GetResponseStream()).ReadToEnd();
-                    result = Convert.ToInt32(responsebody);
+                    if (!Int32.TryParse(responsebody, out result))
+                        result = -200;
                     GB.IKKMLogger("GetInfoMinimum веб ошибка=" + result.ToString() + " " + IKKMErrors.Error(result));
                     return result;
                 }
@@ -1051,9 +1054,8 @@ namespace COM2IKKM
             }
             
             lastClosedChequeId = IKKMInfoShort["lastClosedChequeId"].ToString();
-            // Convert.ToUInt16 throws for values above 65535; GetlastClosedChequeId wraps them
-            // instead.
-            retval = Convert.ToUInt16(lastClosedChequeId);
+            // Values above 65535 keep their low 16 bits, as in GetlastClosedChequeId.
+            retval = (UInt16)Convert.ToInt64(lastClosedChequeId);
             
             return retval;
         }
@@ -1361,11 +1363,11 @@ namespace COM2IKKM
             {
                 lastClosedChequeId = IKKMInfo["lastClosedChequeId"].ToString();
                 i = Convert.ToInt32(lastClosedChequeId);
-                // Values of 65535 or more wrap modulo 0xFFFF, not 0x10000, e.g. 65535 gives 0 and
-                // 65536 gives 1.
+                // Values of 65535 or more wrap modulo 0x10000, e.g. 65535 stays 65535 and 65536
+                // gives 0.
                 if (i >= 65535)
                 {
-                    retval = Convert.ToUInt16(i % 0xffff);
+                    retval = Convert.ToUInt16(i % 0x10000);
                 }
                 else
                 {

@@ -531,7 +531,7 @@ namespace COM2IKKM
         // Сокращает чтроки состоящие из повторяющихся символов которые больше 15
         public static string ReduceRepeatSymbol(string aTextString)
         {
-            string out_str="";
+            string out_str=aTextString;
 
             System.Text.RegularExpressions.MatchCollection mcr = System.Text.RegularExpressions.Regex.Matches(aTextString, @"(.)\1+");
                 for (int i = 0; i < mcr.Count; i++)
@@ -1024,6 +1024,10 @@ namespace COM2IKKM
             {
                 GB.ECRStatus.m_ShiftClosed = false;
             }
+            else
+            {
+                StatusCode = SH_ERROR_INCORRECT_PARAM;
+            }
 
             int CommandLength = Header.Length + Data.Length + 1;        // + 1 LRC
             byte[] Command = new byte[CommandLength];
@@ -1078,7 +1082,7 @@ namespace COM2IKKM
                 if (GB.Settings.POSType == "ЭлСи АЗС")
                 {
                     decimal Amount = (decimal)(Quantity * Price);
-                    CheckData.StringForPrint = CheckData.StringForPrint + PosName.Trim() + " = " + Amount.ToString() + "\n\r";
+                    CheckData.StringForPrint = CheckData.StringForPrint + PosName.Trim() + " = " + Amount.ToString() + "\r\n";
                 }
                 else
                 {
@@ -1092,7 +1096,7 @@ namespace COM2IKKM
                     }
                     else
                     {
-                        CheckData.StringForPrint = CheckData.StringForPrint + PosName.Trim() + "\n\r";
+                        CheckData.StringForPrint = CheckData.StringForPrint + PosName.Trim() + "\r\n";
                     }
                 }
                 CheckData.AddPosition(PosName, Quantity, Price);
@@ -1209,7 +1213,7 @@ namespace COM2IKKM
             int Sum2 = 0;
             int Sum3 = 0;
             int Sum4 = 0;
-            int Discount = 0;
+            double Discount = 0;
 
             Sum1 = BitConverter.ToInt32(aCommandIN, 5);
             CheckData.Sum1 = Sum1;
@@ -1305,7 +1309,7 @@ namespace COM2IKKM
                 SubTotal = CheckData.TotalCheckSum;
             }
 
-            SetInt32_2Buffer(Data, 3, (uint)SubTotal);
+            SetInt32_2Buffer(Data, 3, (uint)Math.Round(SubTotal));
             GB.IKKMLogger("CMD=CheckSubTotal_89H SubTotal=" + SubTotal);
 
             Buffer.BlockCopy(Header, 0, Command, 0, 2);
@@ -1483,6 +1487,10 @@ namespace COM2IKKM
             {
                 GB.ECRStatus.m_ShiftClosed = false;
             }
+            else
+            {
+                StatusCode = SH_ERROR_INCORRECT_PARAM;
+            }
 
             int CommandLength = Header.Length + Data.Length + 1;        // + 1 LRC
             byte[] Command = new byte[CommandLength];
@@ -1569,6 +1577,10 @@ namespace COM2IKKM
             {
                 GB.ECRStatus.m_ShiftClosed = false;
             }
+            else
+            {
+                StatusCode = SH_ERROR_INCORRECT_PARAM;
+            }
 
             int CommandLength = Header.Length + Data.Length + 1;        // + 1 LRC
             byte[] Command = new byte[CommandLength];
@@ -1644,6 +1656,10 @@ namespace COM2IKKM
             if (OP_Retult >= 0)
             {
                 GB.ECRStatus.m_ShiftClosed = false;
+            }
+            else
+            {
+                StatusCode = SH_ERROR_INCORRECT_PARAM;
             }
 
             int CommandLength = Header.Length + Data.Length + 1;        // + 1 LRC
@@ -1955,12 +1971,12 @@ namespace COM2IKKM
             byte StatusCode = 0x00;
             byte RegNumber = 0;
             byte CommandPassword = 0x01;
-            float RegValue = 0;
+            decimal RegValue = 0;
 
             try
             {
                 RegNumber = aCommandIN[5];
-                RegValue = (float)GB.ECRStatus.CR[RegNumber];
+                RegValue = GB.ECRStatus.CR[RegNumber];
             }
             catch (Exception e)
             {
@@ -1981,7 +1997,7 @@ namespace COM2IKKM
             Data[0] = GET_CASH_REG;
             Data[1] = StatusCode;
             Data[2] = CommandPassword;
-            SetFloat_2Buffer(Data, 3, RegValue);
+            SetInt64_2Buffer(Data, 3, (long)RegValue);
 
             return AssembleMessage(Header, Data);
         }

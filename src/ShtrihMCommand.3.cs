@@ -8,7 +8,7 @@ namespace COM2IKKM
         public static byte[] FactorySerialNumber2Array(string aFactoryNumber) // Конвертируем строковый заводской номер ККМ в числовой маасив
         {
                 // число должно быть 14 знаков но аресивается 13 возможно (потом хоз.орган увеличит до 14)???
-                string str_temp = aFactoryNumber;
+                string str_temp = aFactoryNumber.PadLeft(aFactoryNumber.Length + aFactoryNumber.Length % 2, '0');
 
             byte[] buf = new byte[7];
             byte t;
@@ -30,6 +30,7 @@ namespace COM2IKKM
         public static byte[] FactorySerialNumber2ArrayRevers(string aFactoryNumber) // Конвертируем строковый заводской номер ККМ в числовой массив в обратном порядке со старших битов
         {
             // число должно быть 14 знаков но аресивается 13 возможно (потом хоз.орган увеличит до 14)???
+            aFactoryNumber = aFactoryNumber.PadLeft(aFactoryNumber.Length + aFactoryNumber.Length % 2, '0');
             char SecondChar = aFactoryNumber[1];
             byte[] buf = new byte[7];
             byte t;
@@ -149,13 +150,13 @@ namespace COM2IKKM
         public static void SetDouble_2Buffer(byte[] aMessage, int aStartPos, double aData)
         {
             byte[] InitInt = BitConverter.GetBytes(aData);
-            Buffer.BlockCopy(InitInt, 0, aMessage, aStartPos, 6);
+            Buffer.BlockCopy(InitInt, 0, aMessage, aStartPos, InitInt.Length);
         }
 
         public static void SetSingle_2Buffer(byte[] aMessage, int aStartPos, float aData)
         {
             byte[] InitInt = BitConverter.GetBytes(aData);
-            Buffer.BlockCopy(InitInt, 0, aMessage, aStartPos, 6);
+            Buffer.BlockCopy(InitInt, 0, aMessage, aStartPos, InitInt.Length);
         }
 
         public static void SetFloat_2Buffer(byte[] aMessage, int aStartPos, float aData)

@@ -210,9 +210,8 @@ namespace COM2IKKM
             DataTable dt = Data[aIndexTable];
             DataRow LRow = null;
             LRow = findRow(dt, aIndexRow);
-            // A row created just now by findRow has a DBNull cell, and Convert.ToInt32 turns that
-            // into 0.
-            res = Convert.ToInt32(LRow[FieldSchema.FieldName]);
+            // A row created just now by findRow has a DBNull cell, which reads as 0.
+            res = LRow.IsNull(FieldSchema.FieldName) ? 0 : Convert.ToInt32(LRow[FieldSchema.FieldName]);
             return res;
         }
 
@@ -364,7 +363,8 @@ namespace COM2IKKM
                     if (!LRes)
                         return;
                     res = ReadSerial();
-                    if (res == null)
+                    // An error reply (a non-zero status byte) ends the load as a failed read does.
+                    if ((res == null) || (res[1] != 0))
                         return;
                     SaveFieldSchema((ushort)j1, (byte)sf_loop, res);
                     LRes = WaitNAK(3000);
@@ -614,12 +614,18 @@ namespace COM2IKKM
                     case 0x02:
                         lSTX = GB.SerialConnector.ReadByte();
                         res = new byte[lSTX];
-                        // Read may return fewer than lSTX bytes, and the check byte read next is
-                        // not compared with the payload.
-                        GB.SerialConnector.Read(res, 0, lSTX);
+                        // Read may return fewer than lSTX bytes, so it is called until the payload
+                        // is complete; a reply whose check byte does not match is refused.
+                        for (int readCount = 0; readCount < lSTX; )
+                            readCount += GB.SerialConnector.Read(res, readCount, lSTX - readCount);
                         byte cmdrsp = res[0];
                         int Lrcc1 = GB.SerialConnector.ReadByte();
                         GB.ShtrihMLogger("SHTRIH_RET> DATA=<" + ShtrihMCommand.ToHexString(res) + ">");
+                        if (Lrcc1 != AssembleMessage(new byte[] { 0x02, (byte)lSTX }, res)[lSTX + 2])
+                        {
+                            SendNAK();
+                            return null;
+                        }
                         LastRcvMessage = res;
                         SendACK();
                         return res;
@@ -871,7 +877,8 @@ namespace COM2IKKM
             int lSTX = 0;
             lSTX = GB.SerialConnector.ReadByte();
             res = new byte[lSTX];
-            GB.SerialConnector.Read(res, 0, lSTX);
+            for (int readCount = 0; readCount < lSTX; )
+                readCount += GB.SerialConnector.Read(res, readCount, lSTX - readCount);
             byte cmdrsp = res[0];
             int Lrcc1 = GB.SerialConnector.ReadByte();
             GB.ShtrihMLogger("SHTRIH_RET> DATA=<" + ShtrihMCommand.ToHexString(res) + ">");

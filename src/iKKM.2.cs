@@ -157,8 +157,8 @@ namespace COM2IKKM
         /// <param name="aSum">сумма скидки</param>
         public void AddDiscountPosition(String aItemName, Double aSum)
         {
-            // The discount goes both into DiscountList and into the table, so removing its row
-            // with DeletePosition leaves it in DiscountList and in DiscountTotalSum.
+            // The discount goes both into DiscountList and into the table; DeletePosition removes
+            // it from both.
             DiscountList.Add(new KeyValuePair<string, double>(aItemName, aSum));
             DataRow tRow = null;
             tRow = dtOrder.NewRow();
@@ -240,6 +240,8 @@ namespace COM2IKKM
             {
                 // Only the first matching row is removed when several positions share a name.
                 rowToDel = tRows[0];
+                if ((string)rowToDel["Вид"] == "СКИДКА")
+                    DiscountList.Remove(new KeyValuePair<string, double>(aItemName, (double)rowToDel["Сумма"]));
 
                 dtOrder.Rows.Remove(rowToDel);
                 dtOrder.AcceptChanges();

@@ -6,11 +6,16 @@ Shtrih-M link protocol there: ENQ -> NAK when idle (ACK and the unacknowledged a
 otherwise), STX frame -> ACK then the answer frame, ACK -> idle. It answers 2EH (field schema) and
 1FH (a field's value) for tables 1-9 from the tables it holds, printing each answer
 ("FIELD <table> <field> <name>", "VALUE <table> <row> <field> <value as JSON>"); other commands get
-error 37H (command not supported).
+error 37H (command not supported). It sends at the pace of a serial line, byte by byte.
+
+Usage: python3 shtrih_register.py [FIELDS]   (FIELDS: the fields its table 1 holds, default 44 as
+the bridge declares them; a model with fewer answers 33H for the rest)
 """
 import json
 import os
 import struct
+import sys
+import time
 import tty
 
 STX, ENQ, ACK, NAK = 0x02, 0x05, 0x06, 0x15
@@ -23,7 +28,7 @@ def fields(names, kind, length, low=0, high=255):
 
 # table: (name, rows, [(field name, type, length, minimum, maximum)]); counts as the bridge declares them
 TABLES = {
-    1: ("Тип и режим кассы", 1, fields(["Параметр %d" % n for n in range(1, 45)], INT, 1)),
+    1: ("Тип и режим кассы", 1, fields(["Параметр %d" % n for n in range(1, int((sys.argv + ["44"])[1]) + 1)], INT, 1)),
     2: ("Пароли кассиров и администраторов", 30, [("Пароль", INT, 4, 0, 99999999), ("Имя", STR, 21, 0, 0)]),
     3: ("Таблица перевода времени", 20, fields(["День", "Месяц", "Год", "Переход"], INT, 1, 0, 99)),
     4: ("Текст в чеке", 16, [("Строка", STR, 40, 0, 0)]),
@@ -75,19 +80,25 @@ def answer(data):
     return bytes([command, 0x37])           # command not supported
 
 
+def send(line, data):
+    for byte in data:                     # about 0.1 ms a byte, as at 115200 baud
+        os.write(line, bytes([byte]))
+        time.sleep(0.0001)
+
+
 def serve(line):
     unacknowledged = None
     while True:
         byte = os.read(line, 1)[0]
         if byte == ENQ:
-            os.write(line, bytes([NAK]) if unacknowledged is None else bytes([ACK]) + unacknowledged)
+            send(line, bytes([NAK]) if unacknowledged is None else bytes([ACK]) + unacknowledged)
         elif byte == ACK:
             unacknowledged = None
         elif byte == STX:
             data = read(line, os.read(line, 1)[0])
             read(line, 1)                  # LRC
             unacknowledged = frame(answer(data))
-            os.write(line, bytes([ACK]) + unacknowledged)
+            send(line, bytes([ACK]) + unacknowledged)
 
 
 def read(line, count):

@@ -159,9 +159,9 @@ namespace COM2IKKM.Tests
         private readonly Process Server;
         private readonly List<string> Lines = new List<string>();
 
-        protected StandIn(string aScript, string aReady)
+        protected StandIn(string aScript, string aReady, string aArgs = "")
         {
-            Server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Bridge.Root, "stubs", aScript) + "\"")
+            Server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Bridge.Root, "stubs", aScript) + "\" " + aArgs)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -180,7 +180,8 @@ namespace COM2IKKM.Tests
 
         public void Dispose()
         {
-            Server.Kill();
+            if (!Server.HasExited)
+                Server.Kill();
             Server.WaitForExit();
         }
     }
@@ -218,7 +219,7 @@ namespace COM2IKKM.Tests
     /// <summary>The Shtrih-M register stand-in (stubs/shtrih_register.py) on a pseudo-terminal.</summary>
     public sealed class RegisterStandIn : StandIn
     {
-        public RegisterStandIn() : base("shtrih_register.py", "PORT")
+        public RegisterStandIn(int aFields = 44) : base("shtrih_register.py", "PORT", aFields.ToString())
         {
         }
 
@@ -244,6 +245,9 @@ namespace COM2IKKM.Tests
         /// <summary>The next byte, or -1 after the timeout.</summary>
         public abstract int Read(int aTimeout);
         public abstract void Dispose();
+
+        /// <summary>Milliseconds a frame's line pauses after its first three bytes, as a slow line delivers it.</summary>
+        public int Pause;
 
         public int ReadByte(int aTimeout = 60000)
         {
@@ -295,7 +299,11 @@ namespace COM2IKKM.Tests
         public byte[] Command(byte aCommand, params byte[] aParams)
         {
             Ready();
-            Write(Frame(aCommand, aParams));
+            byte[] Whole = Frame(aCommand, aParams);
+            int Split = Pause > 0 ? 3 : Whole.Length;
+            Write(Whole.Take(Split).ToArray());
+            Thread.Sleep(Pause);
+            Write(Whole.Skip(Split).ToArray());
             byte[] Answer = ReadAnswer();
             Write(ACK);
             Assert.Equal(aCommand, Answer[0]);
@@ -325,10 +333,10 @@ namespace COM2IKKM.Tests
             return Command(aCommand, Number(aQuantity, 5).Concat(Number(aPrice, 5)).Concat(new byte[5]).Concat(Text(aName)).ToArray());
         }
 
-        public byte[] CloseCheck(long aCash, long aBank = 0, long aTara = 0, long aCredit = 0)
+        public byte[] CloseCheck(long aCash, long aBank = 0, long aTara = 0, long aCredit = 0, long aDiscount = 0)
         {
             return Command(0x85, Number(aCash, 5).Concat(Number(aBank, 5)).Concat(Number(aTara, 5)).Concat(Number(aCredit, 5))
-                .Concat(new byte[6]).Concat(Text("")).ToArray());
+                .Concat(Number(aDiscount, 2)).Concat(new byte[4]).Concat(Text("")).ToArray());
         }
 
         public byte[] PrintString(string aText)

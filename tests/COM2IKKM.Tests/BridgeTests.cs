@@ -1,5 +1,8 @@
+using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -50,6 +53,10 @@ namespace COM2IKKM.Tests
                 Assert.Equal(PosLink.NAK, pos.ReadByte());
                 pos.Write(0x07);
                 Assert.Equal(PosLink.NAK, pos.ReadByte());
+                byte[] bad = PosLink.Frame(0xFC);
+                bad[bad.Length - 1] ^= 0xFF;
+                pos.Write(bad);
+                Assert.Equal(PosLink.NAK, pos.ReadByte());
             }
         }
 
@@ -64,6 +71,14 @@ namespace COM2IKKM.Tests
                 byte[] status = bridge.Pos.Command(0x11);
                 Assert.Equal(ShtrihMCommand.ECR_ST_SHIFTCLOSED, status[15]);
                 Assert.Equal(23456789u, System.BitConverter.ToUInt32(status, 32));
+
+                // A closed shift with no open date, and info with no serial number
+                GB.IKKMCurrentShiftInfo = JObject.Parse("{ \"shiftState\": \"closed\" }");
+                GB.LoadCashRegister();
+                Assert.Equal(ShtrihMCommand.ECR_ST_SHIFTCLOSED, ShtrihMCommand.ECRMode);
+                GB.IKKMInfo = JObject.Parse("{ \"currentShiftStatus\": \"closed\" }");
+                GB.LoadShiftState();
+                Assert.Equal(0u, GB.CurrentSerialNumber);
             }
         }
 
@@ -74,9 +89,16 @@ namespace COM2IKKM.Tests
             using (var bridge = new Bridge())
             {
                 var pos = bridge.Pos;
+                // A subtotal with no receipt open fails, and the link goes on
+                pos.Ready();
+                pos.Write(PosLink.Frame(0x89));
+                Assert.Equal(PosLink.ACK, pos.ReadByte());
+                Assert.Equal(PosLink.NAK, pos.ReadByte());
                 pos.OpenCheck(0);
                 pos.Line(0x80, 1000, 100, "Хлеб");
+                pos.Pause = 1500;
                 pos.Line(0x80, 2000, 50, "Молоко");
+                pos.Pause = 0;
                 Assert.Equal(0, pos.CloseCheck(300)[1]);
                 var sale = Assert.Single(ikkm.Requests("api"));
                 Assert.Equal("200", (string)sale["sale"]);
@@ -213,6 +235,29 @@ namespace COM2IKKM.Tests
                 Assert.Equal(0, pos.Command(0x41)[1]);
                 Assert.Equal(new[] { "--x-report--", "--x-report--", "--z-report--" }, ikkm.Printed);
                 Assert.Equal(ShtrihMCommand.ECR_ST_SHIFTCLOSED, pos.Command(0x11)[15]);
+            }
+        }
+
+        [Fact]
+        public void AnErrorPageInPlaceOfTheIKKMIsAFailure()
+        {
+            // An ordinary web server on this machine answers a POST with an HTML error page (501)
+            var server = Process.Start(new ProcessStartInfo("python3", "-m http.server 8080 --bind 127.0.0.2") { UseShellExecute = false, RedirectStandardError = true });
+            try
+            {
+                using (new IKKMStandIn())
+                using (var bridge = new Bridge())
+                {
+                    Bridge.Until(() => { try { return new TcpClient("127.0.0.2", 8080); } catch (SocketException) { return null; } }, "the web server", 10).Close();
+                    GB.Settings.IKKMServer = "127.0.0.2";
+                    string json;
+                    Assert.Equal(-200, new IKKM().CallWebAPI(new NameValueCollection(), "api", "", out json));
+                    Assert.Equal(-200, new IKKM().GetInfoMinimum());
+                }
+            }
+            finally
+            {
+                server.Kill();
             }
         }
 

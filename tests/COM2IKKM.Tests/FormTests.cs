@@ -42,6 +42,8 @@ namespace COM2IKKM.Tests
                     bridge.Ui(() => autoStart.Checked = false);
                     Assert.Equal("/usr/bin/true", Registry.LocalMachine.OpenSubKey(WinLogon).GetValue("Shell"));
                     Assert.Equal("", (string)Bridge.ReadJson("IKKMBridge.json")["AfterStartProcess"]);
+                    AdaptationRegistry.SetMyProcess();
+                    Assert.Equal("/usr/bin/true", Registry.LocalMachine.OpenSubKey(WinLogon).GetValue("Shell"));
                 }
             }
             finally

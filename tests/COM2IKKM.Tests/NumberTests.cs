@@ -41,6 +41,22 @@ namespace COM2IKKM.Tests
         }
 
         [Fact]
+        public void SubtotalAndDiscountKeepTheirKopecks()
+        {
+            using (var ikkm = new IKKMStandIn())
+            using (var bridge = new Bridge(new { DividePriceOn100 = true }))
+            {
+                var pos = bridge.Pos;
+                pos.OpenCheck(0);
+                pos.Line(0x80, 1000, 29, "Спички");
+                Assert.Equal(29, System.BitConverter.ToInt32(pos.Command(0x89), 3));
+                pos.Line(0x80, 1000, 1000, "Хлеб");
+                Assert.Equal(0, pos.CloseCheck(1029, aDiscount: 150)[1]);
+                Assert.Equal("8.79", (string)Assert.Single(ikkm.Requests("api"))["sale"]);
+            }
+        }
+
+        [Fact]
         public void CashInWithKopecksReachesTheIKKM()
         {
             using (var ikkm = new IKKMStandIn())

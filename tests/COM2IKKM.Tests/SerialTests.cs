@@ -33,8 +33,9 @@ namespace COM2IKKM.Tests
         }
 
         [Fact]
-        public void LoadFromAPortThatDoesNotExistKeepsTheWindowAndTheTables()
+        public void LoadFromAPortThatDoesNotExistOrARegisterWithFewerFieldsKeepsTheWindowAndTheTables()
         {
+            using (var register = new RegisterStandIn(40))
             using (new IKKMStandIn())
             using (var bridge = new Bridge())
             {
@@ -42,6 +43,26 @@ namespace COM2IKKM.Tests
                 bridge.LoadTables("/dev/ttyNONE");
                 Assert.True(bridge.Form.Visible);
                 Assert.Same(before, Shown(bridge, 1));
+                // Its table 1 has 40 fields: it answers the bridge's fields 41-44 with an error
+                bridge.LoadTables(register.Port);
+                Assert.True(bridge.Form.Visible);
+                Assert.Same(before, Shown(bridge, 1));
+            }
+        }
+
+        [Fact]
+        public void PosReadsZeroFromAFieldThatALoadLeftUnread()
+        {
+            using (var register = new RegisterStandIn())
+            using (new IKKMStandIn())
+            using (var bridge = new Bridge())
+            {
+                // The register is switched off in the middle of the values of table 1
+                bridge.Form.BeginInvoke((Action)(() => bridge.LoadTables(register.Port)));
+                Bridge.Until(() => register.Output("VALUE 1 1 5 ").FirstOrDefault(), "the register's values");
+                register.Dispose();
+                bridge.Ui(() => { });
+                Assert.Equal(new byte[] { 0x1F, 0, 0 }, bridge.Pos.Command(0x1F, 1, 1, 0, 44));
             }
         }
 
@@ -92,8 +113,16 @@ namespace COM2IKKM.Tests
             using (var bridge = new Bridge(new { SerialPort = pos.Name }, pos))
             {
                 Assert.Equal(ShtrihMCommand.ECR_ST_SHIFTCLOSED, pos.Command(0x11)[15]);
+                // A frame whose check byte is wrong is refused, for the POS to send it again
+                pos.Ready();
+                byte[] bad = PosLink.Frame(0x11);
+                bad[bad.Length - 1] ^= 0xFF;
+                pos.Write(bad);
+                Assert.Equal(PosLink.NAK, pos.ReadByte());
                 pos.OpenCheck(0);
+                pos.Pause = 1500;
                 pos.Line(0x80, 1000, 100, "Хлеб");
+                pos.Pause = 0;
                 Assert.Equal(0, pos.CloseCheck(100)[1]);
                 Assert.Equal("100", (string)Assert.Single(ikkm.Requests("api"))["sale"]);
                 Assert.Equal(100, BitConverter.ToInt64(pos.Command(0xAE).Skip(4).Take(6).Concat(new byte[2]).ToArray(), 0));
