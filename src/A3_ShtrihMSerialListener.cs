@@ -196,8 +196,8 @@ namespace COM2IKKM
                                 packetLen = _sp.ReadByte();
 
                                 pData = new byte[packetLen];
-                                for (int readCount = 0; readCount < packetLen; )
-                                    readCount += _sp.Read(pData, readCount, packetLen - readCount);
+                                for (int readCount = 0, lastRead = 1; (readCount < packetLen) && (lastRead > 0); readCount += lastRead)
+                                    lastRead = _sp.Read(pData, readCount, packetLen - readCount);
 
                                 LastMessageID = pData[0];
 

@@ -616,8 +616,8 @@ namespace COM2IKKM
                         res = new byte[lSTX];
                         // Read may return fewer than lSTX bytes, so it is called until the payload
                         // is complete; a reply whose check byte does not match is refused.
-                        for (int readCount = 0; readCount < lSTX; )
-                            readCount += GB.SerialConnector.Read(res, readCount, lSTX - readCount);
+                        for (int readCount = 0, lastRead = 1; (readCount < lSTX) && (lastRead > 0); readCount += lastRead)
+                            lastRead = GB.SerialConnector.Read(res, readCount, lSTX - readCount);
                         byte cmdrsp = res[0];
                         int Lrcc1 = GB.SerialConnector.ReadByte();
                         GB.ShtrihMLogger("SHTRIH_RET> DATA=<" + ShtrihMCommand.ToHexString(res) + ">");
@@ -877,8 +877,8 @@ namespace COM2IKKM
             int lSTX = 0;
             lSTX = GB.SerialConnector.ReadByte();
             res = new byte[lSTX];
-            for (int readCount = 0; readCount < lSTX; )
-                readCount += GB.SerialConnector.Read(res, readCount, lSTX - readCount);
+            for (int readCount = 0, lastRead = 1; (readCount < lSTX) && (lastRead > 0); readCount += lastRead)
+                lastRead = GB.SerialConnector.Read(res, readCount, lSTX - readCount);
             byte cmdrsp = res[0];
             int Lrcc1 = GB.SerialConnector.ReadByte();
             GB.ShtrihMLogger("SHTRIH_RET> DATA=<" + ShtrihMCommand.ToHexString(res) + ">");

@@ -57,12 +57,12 @@ namespace COM2IKKM.Tests
             using (new IKKMStandIn())
             using (var bridge = new Bridge())
             {
-                // The register is switched off in the middle of the values of table 1
+                // The register is switched off in the middle of the values, long before those of table 9
                 bridge.Form.BeginInvoke((Action)(() => bridge.LoadTables(register.Port)));
                 Bridge.Until(() => register.Output("VALUE 1 1 5 ").FirstOrDefault(), "the register's values");
                 register.Dispose();
                 bridge.Ui(() => { });
-                Assert.Equal(new byte[] { 0x1F, 0, 0 }, bridge.Pos.Command(0x1F, 1, 1, 0, 44));
+                Assert.Equal(new byte[] { 0x1F, 0, 0 }, bridge.Pos.Command(0x1F, 9, 17, 0, 5));
             }
         }
 
