@@ -52,7 +52,7 @@ namespace COM2IKKM
         private static void OnTimedEvent(object source, ElapsedEventArgs e)
         {
             LogTimer tt = (LogTimer)source;
-            A3_Logger LG = (A3_Logger)tt.Tag; 
+            A3_Logger LG = tt.Tag; 
             LG.OnFireEvent();
         }
 

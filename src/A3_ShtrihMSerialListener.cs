@@ -71,7 +71,6 @@ namespace COM2IKKM
             string com = GB.Settings.SerialPort;
             OpenPort(com);
 
-            _timer = new System.Timers.Timer();
             _timer = new System.Timers.Timer(1000);
             _timer.Elapsed += OnTimedEvent;
             _timer.Interval = GB.Settings.SerialListenerInterval;

@@ -60,7 +60,6 @@ namespace COM2IKKM
         private static byte[] LastRcvCommand = null;
         public void Init()
         {
-            _timer = new System.Timers.Timer();
             _timer = new System.Timers.Timer(50);
             _timer.Elapsed += OnTimedEvent;
             _timer.Interval = GB.Settings.SerialListenerInterval;

@@ -16,8 +16,8 @@ public class Crc32
         {
             // The low byte of the running value mixed with the input byte selects one of the 256
             // precomputed entries.
-            byte index = (byte)(((crc) & 0xff) ^ bytes[i]);
-            crc = (UInt32)((crc >> 8) ^ table[index]);
+            byte index = (byte)((crc & 0xff) ^ bytes[i]);
+            crc = (crc >> 8) ^ table[index];
         }
         return ~crc;
     }
@@ -41,7 +41,7 @@ public class Crc32
             {
                 if ((temp & 1) == 1)
                 {
-                    temp = (UInt32)((temp >> 1) ^ polynomial);
+                    temp = (temp >> 1) ^ polynomial;
                 }
                 else
                 {

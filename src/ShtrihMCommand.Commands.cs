@@ -825,8 +825,8 @@ namespace COM2IKKM
             DateTime PrintingDateTime = Convert.ToDateTime("01/01/2012 14:50:50");
             DateTime CorretionDateTime = Convert.ToDateTime("01/01/2012 14:50:50");
             DateTime CurrentDateTime = DateTime.Now;
-            DateTime StartShiftDateTime = Convert.ToDateTime(CurrentDateTime);
-            DateTime CloseShiftDateTime = Convert.ToDateTime(CurrentDateTime);
+            DateTime StartShiftDateTime = CurrentDateTime;
+            DateTime CloseShiftDateTime = CurrentDateTime;
             byte DecimalPointPosition = 0x50;   // Количество знаков после запятой при печати (по умолчанию 2)
             byte EKLZAndFPFlags = 0xdc;         // b0 - признак ввода заводского номера, b1 - признак ЭКЛЗ, b2...b4 - код модели ЭКЛЗ, b5 - признак печати, b6 - признак денежного ящика, b7 - признак ФП
             byte FPFlags = 0xdc;                // b0 - положение переключателя режимов Post/Fisc, b1 - Меркурий-140/150, b2...b4 - код модели ФП, b5 - признак друкационного устройства, b6 - признак денежного ящика, b7 - признак ФН
@@ -877,8 +877,8 @@ namespace COM2IKKM
             ushort EKLZProtokolVersion = 392;
             DateTime EKLZStartDate = Convert.ToDateTime("10/12/2012 14:50:50");
             DateTime PrintingDateTime = DateTime.Now;
-            DateTime CorretionDateTime = Convert.ToDateTime(PrintingDateTime);
-            DateTime CurrentDateTime = Convert.ToDateTime(PrintingDateTime);
+            DateTime CorretionDateTime = PrintingDateTime;
+            DateTime CurrentDateTime = PrintingDateTime;
             ushort StockLimit = 2000; // Кол-во свободных записей в ЭКЛЗ
             byte HeadDocNumber = 1;
             byte EKLZMode = 15;               
@@ -905,7 +905,7 @@ namespace COM2IKKM
             SetTime_2Buffer(Data, 28, CurrentDateTime);
             SetMemoryFlag_2Buffer(Data, 31);
             FiscalMemoryByte = Data[31];
-            SetInt32_2Buffer(Data, 32, (uint)GB.CurrentSerialNumber);
+            SetInt32_2Buffer(Data, 32, GB.CurrentSerialNumber);
             ushort EKLZNumber = 0;
             EKLZNumber = GB.ECRStatus.m_CurrentShiftNumber; // подмена эсли было после 24 часов то вворачиваем назад иначе смена не закрывалась
             if ((ECRMode == ECR_ST_SHIFTOPEN24NOTPASSED) || (ECRMode == ECR_ST_SHIFTOPEN24PASSED))

@@ -3,9 +3,6 @@ using System.IO;
 using System.Text;
 using System.IO.Ports;
 using System.Data;
-using System.Data;
-using System.Data;
-using System.Data;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 
@@ -56,15 +53,15 @@ namespace COM2IKKM
         {
             // The arguments after the name are the table number, the row count and the field
             // count; the field count must match the TableStruct size set below.
-            TableName[1] = new ShtrihMTableParam("Тип и режим кассы", (ushort)1, (ushort)1, 44);
-            TableName[2] = new ShtrihMTableParam("Пароли кассиров и администраторов", (ushort)2, 30, 2);
-            TableName[3] = new ShtrihMTableParam("Таблица перевода времени", (ushort)3, 20, (4));
-            TableName[4] = new ShtrihMTableParam("Текст в чеке", (ushort)4, 16, 1);
-            TableName[5] = new ShtrihMTableParam("Наименования типов оплаты", (ushort)5, (4), 1);
-            TableName[6] = new ShtrihMTableParam("Налоговые ставки", (ushort)6, (4), 2);
-            TableName[7] = new ShtrihMTableParam("Наименование отделов", (ushort)7, 16, 1);
-            TableName[8] = new ShtrihMTableParam("Настройка шрифтов", (ushort)8, 1, 31);
-            TableName[9] = new ShtrihMTableParam("Таблица формата чека", (ushort)9, 17, 5);
+            TableName[1] = new ShtrihMTableParam("Тип и режим кассы", 1, 1, 44);
+            TableName[2] = new ShtrihMTableParam("Пароли кассиров и администраторов", 2, 30, 2);
+            TableName[3] = new ShtrihMTableParam("Таблица перевода времени", 3, 20, 4);
+            TableName[4] = new ShtrihMTableParam("Текст в чеке", 4, 16, 1);
+            TableName[5] = new ShtrihMTableParam("Наименования типов оплаты", 5, 4, 1);
+            TableName[6] = new ShtrihMTableParam("Налоговые ставки", 6, 4, 2);
+            TableName[7] = new ShtrihMTableParam("Наименование отделов", 7, 16, 1);
+            TableName[8] = new ShtrihMTableParam("Настройка шрифтов", 8, 1, 31);
+            TableName[9] = new ShtrihMTableParam("Таблица формата чека", 9, 17, 5);
 
             // Each size must equal the field count given to the matching entry above, since the
             // load loops walk every slot of the struct.
@@ -205,7 +202,7 @@ namespace COM2IKKM
             int res = 0;
             // aIndexField is 1-based like the wire protocol, so field 1 is struct slot 0; a value
             // of 0 gives index -1 and throws.
-            FieldSchema FieldSchema = Struct[(aIndexTable)][aIndexField - 1];
+            FieldSchema FieldSchema = Struct[aIndexTable][aIndexField - 1];
 
             DataTable dt = Data[aIndexTable];
             DataRow LRow = null;
@@ -221,7 +218,7 @@ namespace COM2IKKM
         public string GetStringValue(int aIndexTable, int aIndexRow, byte aIndexField)
         {
             string res = "";
-            FieldSchema FieldSchema = Struct[(aIndexTable)][aIndexField - 1];
+            FieldSchema FieldSchema = Struct[aIndexTable][aIndexField - 1];
 
             DataTable dt = Data[aIndexTable];
             DataRow LRow = null;
@@ -234,7 +231,7 @@ namespace COM2IKKM
         /// </summary>
         public void SetIntValue(int aIndexTable, int aIndexRow, byte aIndexField, int aValue)
         {
-            FieldSchema FieldSchema = Struct[(aIndexTable)][aIndexField - 1];
+            FieldSchema FieldSchema = Struct[aIndexTable][aIndexField - 1];
             DataTable dt = Data[aIndexTable];
             DataRow LRow = null;
             LRow = findRow(dt, aIndexRow);
@@ -244,7 +241,7 @@ namespace COM2IKKM
         }
         public void SetStringValue(int aIndexTable, int aIndexRow, byte aIndexField, string aValue)
         {
-            FieldSchema FieldSchema = Struct[(aIndexTable)][aIndexField - 1];
+            FieldSchema FieldSchema = Struct[aIndexTable][aIndexField - 1];
             DataTable dt = Data[aIndexTable];
             DataRow LRow = null;
             LRow = findRow(dt, aIndexRow);
@@ -297,7 +294,7 @@ namespace COM2IKKM
         /// </summary>
         public FieldSchema GetFieldSchema(int aIndexTable, int aColumn)
         {
-            FieldSchema res = Struct[(aIndexTable)][aColumn];
+            FieldSchema res = Struct[aIndexTable][aColumn];
             return res;
         }
 
@@ -325,7 +322,7 @@ namespace COM2IKKM
             }
             s = System.IO.File.ReadAllText(Path + "\\ShtrihTables.json");
 
-            ShtrihMTables tbls = (ShtrihMTables)JsonConvert.DeserializeObject<ShtrihMTables>(s);
+            ShtrihMTables tbls = JsonConvert.DeserializeObject<ShtrihMTables>(s);
 
             return tbls;
         }
@@ -453,7 +450,7 @@ namespace COM2IKKM
                 col = dt.Columns.Add("НомерСтроки", typeof(int));
                 for (int j2 = 0; j2 < ts.Length; j2++)
                 {
-                    FieldSchema fs = Struct[(j1)][j2];
+                    FieldSchema fs = Struct[j1][j2];
                     // Type 0 marks an integer field; any other type is kept as text.
                     if (fs.Type == 0)
                         col = dt.Columns.Add(fs.FieldName, typeof(int));
@@ -599,8 +596,7 @@ namespace COM2IKKM
             while (GB.SerialConnector.BytesToRead >= 1)
             {//Bytes.Exists
                 resp = (byte)GB.SerialConnector.ReadByte();
-                byte LResp = resp;
-                switch (LResp)
+                switch (resp)
                 {
                     case 0x05:
                         GB.ShtrihMLogger("SHTRIH_RET> ENQ");
@@ -670,7 +666,7 @@ namespace COM2IKKM
             FieldSchema fs = new FieldSchema();
             // The empty schema is stored first and filled in afterwards; both names refer to the
             // same object.
-            Struct[(aIndexTable)][aIndexField - 1] = fs;
+            Struct[aIndexTable][aIndexField - 1] = fs;
 
 
             string fieldname = ShtrihMCommand.BufferToString(aData, 2, 40);
@@ -688,14 +684,14 @@ namespace COM2IKKM
                 if (fs.Length == 2)
                 {
                     // The casts keep only the low 16 bits, so a signed -1 becomes 65535.
-                    fs.Minimum = (UInt16)Int16.Parse(BitConverter.ToInt16(aData, 44).ToString());
-                    fs.Maximum = (UInt16)Int16.Parse(BitConverter.ToInt16(aData, 46).ToString());
+                    fs.Minimum = (UInt16)BitConverter.ToInt16(aData, 44);
+                    fs.Maximum = (UInt16)BitConverter.ToInt16(aData, 46);
                 }
                 if (fs.Length == 4)
                 {
                     // For 4-byte fields the 32-bit limits are cut to 16 bits; 70000 becomes 4464.
-                    fs.Minimum = (UInt16)Int32.Parse(BitConverter.ToInt32(aData, 44).ToString());
-                    fs.Maximum = (UInt16)Int32.Parse(BitConverter.ToInt32(aData, 48).ToString());
+                    fs.Minimum = (UInt16)BitConverter.ToInt32(aData, 44);
+                    fs.Maximum = (UInt16)BitConverter.ToInt32(aData, 48);
                 }
                 GB.ShtrihMLogger("Таблица=" + aIndexTable.ToString() + ";Поле=" + aIndexField.ToString() + ";Имя=" + fs.FieldName);
             }
