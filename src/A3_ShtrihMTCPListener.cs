@@ -65,7 +65,7 @@ namespace COM2IKKM
             _timer.Interval = GB.Settings.SerialListenerInterval;
 
             Int32 port = GB.Settings.ListenerPort;
-            IPAddress localAddr = IPAddress.Parse("0.0.0.0");
+            IPAddress localAddr = IPAddress.Any;
 
             server = new TcpListener(localAddr, port);
             server.Start();

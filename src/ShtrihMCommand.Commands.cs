@@ -85,7 +85,7 @@ namespace COM2IKKM
         public static byte[] Beep_13H()
         {
             byte[] Header = { STX, 0x02 };                                                  // STX, DataLength
-            byte[] Data = { 0x13, 0x00, 0x01 };                                             // Cmd, StatusCode, Passoword
+            byte[] Data = { BEEP, 0x00, 0x01 };                                             // Cmd, StatusCode, Passoword
             byte[] Command = new byte[Header.Length + Data.Length + 1];
             byte LRC = 0x00;
             byte StatusCode = 0x00;
@@ -969,19 +969,19 @@ namespace COM2IKKM
             byte CommandPassword = 0x01;
             
             //---- ловим начало документа 
-            if (CheckType == 0)
+            if (CheckType == CHECKTYPE_SALE)
             {
                 ECRMode = ECR_ST_OPENDOC_SALE;
             }
-            else if (CheckType == 1)
+            else if (CheckType == CHECKTYPE_BUY)
             {
                 ECRMode = ECR_ST_OPENDOC_BUY;
             }
-            else if (CheckType == 2)
+            else if (CheckType == CHECKTYPE_SALE_RET)
             {
                 ECRMode = ECR_ST_OPENDOC_RETSALE;
             }
-            else if (CheckType == 3)
+            else if (CheckType == CHECKTYPE_BUY_RET)
             {
                 ECRMode = ECR_ST_OPENDOC_RETBUY;
             }

@@ -524,13 +524,13 @@ namespace COM2IKKM
                 {//Bytes.Exists
                     Resp = (byte)GB.SerialConnector.ReadByte();
 
-                    if (Resp == 6)
+                    if (Resp == ShtrihMCommand.ACK)
                     {
                         GB.ShtrihMLogger("SHTRIH_RET> ACK");
 
                         return true;
                     }
-                    else if (Resp == 21)
+                    else if (Resp == ShtrihMCommand.NAK)
                     {
                         GB.ShtrihMLogger("SHTRIH_RET> NAK");
                         GB.ShtrihMLogger("SND> DATA=<" + ShtrihMCommand.ToHexString(aCommand) + ">");
@@ -598,16 +598,16 @@ namespace COM2IKKM
                 resp = (byte)GB.SerialConnector.ReadByte();
                 switch (resp)
                 {
-                    case 0x05:
+                    case ShtrihMCommand.ENQ:
                         GB.ShtrihMLogger("SHTRIH_RET> ENQ");
                         break;
-                    case 0x06:
+                    case ShtrihMCommand.ACK:
                         GB.ShtrihMLogger("SHTRIH_RET> ACK");
                         break;
-                    case 0x15:
+                    case ShtrihMCommand.NAK:
                         GB.ShtrihMLogger("SHTRIH_RET> NAK");
                         break;
-                    case 0x02:
+                    case ShtrihMCommand.STX:
                         lSTX = GB.SerialConnector.ReadByte();
                         res = new byte[lSTX];
                         // Read may return fewer than lSTX bytes, so it is called until the payload
@@ -617,7 +617,7 @@ namespace COM2IKKM
                         byte cmdrsp = res[0];
                         int Lrcc1 = GB.SerialConnector.ReadByte();
                         GB.ShtrihMLogger("SHTRIH_RET> DATA=<" + ShtrihMCommand.ToHexString(res) + ">");
-                        if (Lrcc1 != AssembleMessage(new byte[] { 0x02, (byte)lSTX }, res)[lSTX + 2])
+                        if (Lrcc1 != AssembleMessage(new byte[] { ShtrihMCommand.STX, (byte)lSTX }, res)[lSTX + 2])
                         {
                             SendNAK();
                             return null;
@@ -637,7 +637,7 @@ namespace COM2IKKM
         {
             GB.ShtrihMLogger("SEND> ACK.");
             byte[] res = new byte[1];
-            res[0] = 0x06;
+            res[0] = ShtrihMCommand.ACK;
             GB.SerialConnector.Write(res, 0, res.Length);
             WaitSndBytes(3000);
         }
@@ -645,7 +645,7 @@ namespace COM2IKKM
         {
             GB.ShtrihMLogger("SEND> ENQ.");
             byte[] res = new byte[1];
-            res[0] = 0x05;
+            res[0] = ShtrihMCommand.ENQ;
             GB.SerialConnector.Write(res, 0, res.Length);
             WaitSndBytes(3000);
         }
@@ -653,7 +653,7 @@ namespace COM2IKKM
         {
             GB.ShtrihMLogger("SEND> NAK.");
             byte[] res = new byte[1];
-            res[0] = 0x15;
+            res[0] = ShtrihMCommand.NAK;
             GB.SerialConnector.Write(res, 0, res.Length);
             WaitSndBytes(3000);
         }
@@ -750,11 +750,11 @@ namespace COM2IKKM
         {
             byte[] LMsgHeader = new byte[2];
             byte[] LData = new byte[7];
-            LMsgHeader[0] = 0x02;
+            LMsgHeader[0] = ShtrihMCommand.STX;
             // The length byte counts only the data part: command, four bytes of 30,0,0,0, table
             // and field, which is 7.
             LMsgHeader[1] = (byte)(LData.Length);
-            LData[0] = 0x2E;
+            LData[0] = ShtrihMCommand.GET_FIELD_SCHEMA;
             LData[1] = 30;
             LData[2] = 0;
             LData[3] = 0;
@@ -772,9 +772,9 @@ namespace COM2IKKM
         {
             byte[] LMsgHeader = new byte[2];
             byte[] LData = new byte[9];
-            LMsgHeader[0] = 0x02;
+            LMsgHeader[0] = ShtrihMCommand.STX;
             LMsgHeader[1] = (byte)(LData.Length);
-            LData[0] = 0x1F;
+            LData[0] = ShtrihMCommand.READ_TABLE;
             LData[1] = 30;
             LData[2] = 0;
             LData[3] = 0;
@@ -819,7 +819,7 @@ namespace COM2IKKM
             for (int i = 0; i < 3; i++)
             {
                 b = ReadByte();
-                if (b == 6)
+                if (b == ShtrihMCommand.ACK)
                     return true;
             }
             return false;
@@ -835,8 +835,8 @@ namespace COM2IKKM
             for (int i = 0; i < 7; i++)
             {
                 // LByte keeps the last byte read, so an extra ACK goes out after a round that
-                // ended on 0x02.
-                if (LByte == 2)
+                // ended on STX.
+                if (LByte == ShtrihMCommand.STX)
                 {
                     SendACK();
                 }
@@ -849,12 +849,12 @@ namespace COM2IKKM
                 while (GB.SerialConnector.BytesToRead >= 1)
                 {//Bytes.Exists
                     LByte = (byte)GB.SerialConnector.ReadByte();
-                    if (LByte == 0x15)
+                    if (LByte == ShtrihMCommand.NAK)
                     {
                         GB.ShtrihMLogger("SHTRIH_RET> NAK");
                         return true;
                     }
-                    else if (LByte == 0x02)
+                    else if (LByte == ShtrihMCommand.STX)
                     {
                         ReadSTX();
                         break;
