@@ -73,16 +73,16 @@ namespace COM2IKKM
         public static decimal GetCurrentShiftValue(string aJSONToken)
         {
             decimal result = 0;
-            JToken j3 = null;
+            JToken token = null;
             try
             {
                 if (IKKMCurrentShiftInfo != null)
                 {
-                    j3 = IKKMCurrentShiftInfo.SelectToken(aJSONToken);
-                    if (j3 != null)
+                    token = IKKMCurrentShiftInfo.SelectToken(aJSONToken);
+                    if (token != null)
                     {
                         // A JSON number or a string with a dot, read in any culture.
-                        result = (decimal)j3;
+                        result = (decimal)token;
                     }
                     else result = 0;
                 }
@@ -97,7 +97,7 @@ namespace COM2IKKM
         public static string GetCurrentShiftValueStr(string aJSONToken)
         {
             string result = "";
-            JToken j3 = null;
+            JToken token = null;
 
             try
             {
@@ -105,10 +105,10 @@ namespace COM2IKKM
                 {
                     // A missing path makes SelectToken return null; ToString then throws and the
                     // catch returns "".
-                    j3 = IKKMCurrentShiftInfo.SelectToken(aJSONToken).ToString();
-                    if (j3 != null)
+                    token = IKKMCurrentShiftInfo.SelectToken(aJSONToken).ToString();
+                    if (token != null)
                     {
-                        result = j3.ToString();
+                        result = token.ToString();
                     }
                     else result = "";
                 }
@@ -122,14 +122,13 @@ namespace COM2IKKM
         public static string ShowFRState()
         {
             string results = "";
-            JObject o4 = new JObject();
-            o4.Add("ECRMode", ShtrihMCommand.ECRMode);
-            o4.Add("DocNumber", GB.Settings.GlobaDocCounter);
-            o4.Add("ShiftNumber", ECRStatus.m_CurrentShiftNumber);
+            JObject state = new JObject();
+            state.Add("ECRMode", ShtrihMCommand.ECRMode);
+            state.Add("DocNumber", GB.Settings.GlobaDocCounter);
+            state.Add("ShiftNumber", ECRStatus.m_CurrentShiftNumber);
             // Shown as 8 binary digits, for example 5 becomes "00000101".
-            o4.Add("FiscalMemoryByte", Convert.ToString(ShtrihMCommand.FiscalMemoryByte, 2).PadLeft(8, '0'));
-            results = o4.ToString();
-            o4 = null;
+            state.Add("FiscalMemoryByte", Convert.ToString(ShtrihMCommand.FiscalMemoryByte, 2).PadLeft(8, '0'));
+            results = state.ToString();
             return results;
         }
 
@@ -287,12 +286,12 @@ namespace COM2IKKM
                 ShtrihMCommand.ECRMode = ShtrihMCommand.ECR_ST_SHIFTCLOSED;
             }
             ECRStatus.CurrentShiftNumber = (ushort)GB.GetInfoValue("currentShiftID");
-            string s1 = GetInfoValueStr("factorySerialNumber");
+            string serialNumber = GetInfoValueStr("factorySerialNumber");
             // Keeps the last 8 characters, for example "0001234567890" becomes "34567890".
             // An empty or non-numeric value gives 0.
-            if (s1.Length > 8) // Только последние 8 символов 
-                s1 = s1.Substring(s1.Length - 8);
-            UInt32.TryParse(s1, out CurrentSerialNumber);
+            if (serialNumber.Length > 8) // Только последние 8 символов 
+                serialNumber = serialNumber.Substring(serialNumber.Length - 8);
+            UInt32.TryParse(serialNumber, out CurrentSerialNumber);
         }
 
 

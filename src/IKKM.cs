@@ -71,11 +71,11 @@ namespace COM2IKKM
                 // The register answers either a bare integer (the next key or an error code) or a
                 // JSON body; only a non-integer body is passed back in aJsonResult, and retval
                 // stays 0 in that case.
-                var sss = Encoding.Default.GetString(responsebytes);
+                var responsetext = Encoding.Default.GetString(responsebytes);
                 
-                if (!Int32.TryParse(sss, out retval))
+                if (!Int32.TryParse(responsetext, out retval))
                 {
-                    aJsonResult = sss;
+                    aJsonResult = responsetext;
                 }
 
                 return retval;
@@ -995,8 +995,8 @@ namespace COM2IKKM
                 // Calls the client directly instead of CallWebAPI because the reply is always
                 // JSON.
                 byte[] responsebytes = this._client.UploadValues(qstring, values);
-                var sss = Encoding.Default.GetString(responsebytes); 
-                IKKMInfoShort = JObject.Parse(sss);
+                var responsetext = Encoding.Default.GetString(responsebytes); 
+                IKKMInfoShort = JObject.Parse(responsetext);
                 
                 return result;
             }

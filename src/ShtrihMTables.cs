@@ -348,14 +348,14 @@ namespace COM2IKKM
             LRes = WaitNAK(3000);
             if (!LRes)
                 return;
-            for (int j1 = 1; j1 < 10; j1++)
+            for (int tbl_loop = 1; tbl_loop < 10; tbl_loop++)
             {
-                TableStruct ts = Struct[j1];
+                TableStruct ts = Struct[tbl_loop];
                 // Field numbers go from 1 up to the struct size, one request and reply for each,
                 // and the next request waits until the register answers NAK again.
                 for (int sf_loop = 1; sf_loop <= ts.Length; sf_loop++)
                 {
-                    Message = ReadFieldSchema_2EH((ushort)j1, (byte)sf_loop);
+                    Message = ReadFieldSchema_2EH((ushort)tbl_loop, (byte)sf_loop);
                     LRes = Send2Serial(Message);
                     if (!LRes)
                         return;
@@ -363,7 +363,7 @@ namespace COM2IKKM
                     // An error reply (a non-zero status byte) ends the load as a failed read does.
                     if ((res == null) || (res[1] != 0))
                         return;
-                    SaveFieldSchema((ushort)j1, (byte)sf_loop, res);
+                    SaveFieldSchema((ushort)tbl_loop, (byte)sf_loop, res);
                     LRes = WaitNAK(3000);
                     if (!LRes)
                         return;
@@ -442,15 +442,15 @@ namespace COM2IKKM
         public void CreateDataTables()
         {
             DataColumn col;
-            for (int j1 = 1; j1 < 10; j1++)
+            for (int tbl_loop = 1; tbl_loop < 10; tbl_loop++)
             {
-                TableStruct ts = Struct[j1];
+                TableStruct ts = Struct[tbl_loop];
                 DataTable dt = new DataTable();
-                Data[j1] = dt;
+                Data[tbl_loop] = dt;
                 col = dt.Columns.Add("НомерСтроки", typeof(int));
-                for (int j2 = 0; j2 < ts.Length; j2++)
+                for (int field_loop = 0; field_loop < ts.Length; field_loop++)
                 {
-                    FieldSchema fs = Struct[j1][j2];
+                    FieldSchema fs = Struct[tbl_loop][field_loop];
                     // Type 0 marks an integer field; any other type is kept as text.
                     if (fs.Type == 0)
                         col = dt.Columns.Add(fs.FieldName, typeof(int));
@@ -513,7 +513,7 @@ namespace COM2IKKM
             GB.ShtrihMLogger("SND> DATA=<" + ShtrihMCommand.ToHexString(aCommand) + ">");
             GB.SerialConnector.Write(aCommand, 0, aCommand.Length);
             WaitSndBytes(3000);
-            for (int nnb2 = 0; nnb2 < 5; nnb2++)  // try to obtain ACK/NAK
+            for (int attempt = 0; attempt < 5; attempt++)  // try to obtain ACK/NAK
             {
                 if (!WaitRcvBytes(3000))
                 {
@@ -791,13 +791,13 @@ namespace COM2IKKM
         public static byte[] AssembleMessage(byte[] aHeader, byte[] aData)
         {
             // The frame is laid out as header (STX and length), then data, then one check byte.
-            byte[] Commandx = new byte[aHeader.Length + aData.Length + 1];
+            byte[] Command = new byte[aHeader.Length + aData.Length + 1];
             byte LRC = 0;
-            Buffer.BlockCopy(aHeader, 0, Commandx, 0, 2);
-            Buffer.BlockCopy(aData, 0, Commandx, 2, aData.Length);
-            LRC = CalcLRC(Commandx);
-            Commandx[Commandx.Length - 1] = LRC;
-            return Commandx;
+            Buffer.BlockCopy(aHeader, 0, Command, 0, 2);
+            Buffer.BlockCopy(aData, 0, Command, 2, aData.Length);
+            LRC = CalcLRC(Command);
+            Command[Command.Length - 1] = LRC;
+            return Command;
         }
 
         public static byte CalcLRC(byte[] aData)
@@ -805,9 +805,9 @@ namespace COM2IKKM
             byte lRC = 0x00;
             // XORs from the length byte up to the last data byte, skipping STX at index 0 and the
             // check slot at the end; for example 02 01 AA 00 gives 01^AA = AB.
-            for (int j32 = 1; j32 < aData.Length - 1; j32++)
+            for (int i = 1; i < aData.Length - 1; i++)
             {
-                byte buff = aData[j32];
+                byte buff = aData[i];
                 lRC ^= buff;
             }
             return lRC;
