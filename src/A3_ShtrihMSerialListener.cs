@@ -195,15 +195,14 @@ namespace COM2IKKM
                                 packetLen = _sp.ReadByte();
 
                                 pData = new byte[packetLen];
-                                for (int readCount = 0, lastRead = 1; (readCount < packetLen) && (lastRead > 0); readCount += lastRead)
-                                    lastRead = _sp.Read(pData, readCount, packetLen - readCount);
+                                ShtrihMCommand.ReadFully(pData, _sp.Read);
 
                                 LastMessageID = pData[0];
 
                                 lrc = _sp.ReadByte();
 
                                 GB.ShtrihMLogger("POS> CMD=" + LastMessageID.ToString() + " DATA=<" + ShtrihMCommand.ToHexString(pData) + ">");
-                                if (lrc != ShtrihMCommand.AssembleMessage(new byte[] { SH_DEV_STX, (byte)packetLen }, pData)[packetLen + 2])
+                                if (lrc != ShtrihMCommand.FrameLRC(pData))
                                 {
                                     ReturnNAK(); // Неверная контрольная сумма: Pos повторит команду
                                     break;

@@ -196,13 +196,12 @@ namespace COM2IKKM
                             {
                                 packetLen = stream.ReadByte();
                                 pData = new byte[packetLen];
-                                for (int readCount = 0, lastRead = 1; (readCount < packetLen) && (lastRead > 0); readCount += lastRead)
-                                    lastRead = stream.Read(pData, readCount, packetLen - readCount);
+                                ShtrihMCommand.ReadFully(pData, stream.Read);
                                 cmdID = pData[0];
                                 lrc = stream.ReadByte();
  
                                 GB.ShtrihMLogger("POS> CMD=" + cmdID.ToString() + " DATA=<" + ShtrihMCommand.ToHexString(pData) + ">");
-                                if (lrc != ShtrihMCommand.AssembleMessage(new byte[] { SH_DEV_STX, (byte)packetLen }, pData)[packetLen + 2])
+                                if (lrc != ShtrihMCommand.FrameLRC(pData))
                                 {
                                     ReturnNAK(); // Неверная контрольная сумма: Pos повторит команду
                                     break;

@@ -253,6 +253,24 @@ namespace COM2IKKM
             return Resp;
         }
 
+        /// <summary>
+        /// Calls aRead until aBuffer is full or the line gives no more bytes (Read returns 0), as
+        /// one Read may return only part of a frame.
+        /// </summary>
+        public static void ReadFully(byte[] aBuffer, Func<byte[], int, int, int> aRead)
+        {
+            for (int readCount = 0, lastRead = 1; (readCount < aBuffer.Length) && (lastRead > 0); readCount += lastRead)
+                lastRead = aRead(aBuffer, readCount, aBuffer.Length - readCount);
+        }
+
+        /// <summary>
+        /// The check byte of a frame that carries aData: the LRC that AssembleMessage appends.
+        /// </summary>
+        public static byte FrameLRC(byte[] aData)
+        {
+            return AssembleMessage(new byte[] { STX, (byte)aData.Length }, aData)[aData.Length + 2];
+        }
+
         public static byte CalcLRC(byte[] aData)
         {
             byte LRCByte;

@@ -612,12 +612,11 @@ namespace COM2IKKM
                         res = new byte[lSTX];
                         // Read may return fewer than lSTX bytes, so it is called until the payload
                         // is complete; a reply whose check byte does not match is refused.
-                        for (int readCount = 0, lastRead = 1; (readCount < lSTX) && (lastRead > 0); readCount += lastRead)
-                            lastRead = GB.SerialConnector.Read(res, readCount, lSTX - readCount);
+                        ShtrihMCommand.ReadFully(res, GB.SerialConnector.Read);
                         byte cmdrsp = res[0];
                         int Lrcc1 = GB.SerialConnector.ReadByte();
                         GB.ShtrihMLogger("SHTRIH_RET> DATA=<" + ShtrihMCommand.ToHexString(res) + ">");
-                        if (Lrcc1 != AssembleMessage(new byte[] { ShtrihMCommand.STX, (byte)lSTX }, res)[lSTX + 2])
+                        if (Lrcc1 != ShtrihMCommand.FrameLRC(res))
                         {
                             SendNAK();
                             return null;
@@ -873,8 +872,7 @@ namespace COM2IKKM
             int lSTX = 0;
             lSTX = GB.SerialConnector.ReadByte();
             res = new byte[lSTX];
-            for (int readCount = 0, lastRead = 1; (readCount < lSTX) && (lastRead > 0); readCount += lastRead)
-                lastRead = GB.SerialConnector.Read(res, readCount, lSTX - readCount);
+            ShtrihMCommand.ReadFully(res, GB.SerialConnector.Read);
             byte cmdrsp = res[0];
             int Lrcc1 = GB.SerialConnector.ReadByte();
             GB.ShtrihMLogger("SHTRIH_RET> DATA=<" + ShtrihMCommand.ToHexString(res) + ">");
